@@ -111,6 +111,7 @@ public class PowerNotifications
 
 }
 
+[StructLayout(LayoutKind.Sequential)]
 internal class MSGQUEUEOPTIONS
 {
   public int dwSize;

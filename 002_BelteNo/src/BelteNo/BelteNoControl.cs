@@ -12,7 +12,6 @@ using Microsoft.Win32;
 using AxShocFEWaveFlashObjects;
 
 using BelteNo.Config;
-using src.com.dalvabex.Notifications;
 using src.com.dalvabex.utils;
 
 namespace BelteNo {
@@ -141,7 +140,7 @@ namespace BelteNo {
 			if (!AppInitialized && e.command == "INIT_APP") {
 				FlashHost.SetVariable("_level0.BasePath", path + "\\");
 				CommandsContainer = new CommandsContainer(FlashHost, path, this);
-				CommandsContainer.Load(path + "\\cmd_providers.xml", path);
+				CommandsContainer.Load(path + "\\cmd_providers.xml", path + "\\providers");
 
 
 				LoadSettings();
@@ -369,7 +368,7 @@ namespace BelteNo {
 				case "WRITE_REG_VAR":
 					parray = pars.args.Split(',');
 					args = FlashHost.GetVariable(parray[2]);
-					RegistryKey rkey2 = CommandsContainer.GetRegistryKey(parray[0], false);
+					RegistryKey rkey2 = CommandsContainer.GetRegistryKey(parray[0], true);
 					if (args != null && rkey2 != null) {
 						CommandsContainer.SetRegistryValue(rkey2, parray[1], args);
 					}
@@ -377,7 +376,7 @@ namespace BelteNo {
 				case "WRITE_REG":
 					parray = pars.args.Split(',');
 					args = parray[2];
-					RegistryKey rkey3 = CommandsContainer.GetRegistryKey(parray[0], false);
+					RegistryKey rkey3 = CommandsContainer.GetRegistryKey(parray[0], true);
 					if (args != null && rkey3 != null) {
 						CommandsContainer.SetRegistryValue(rkey3, parray[1], args);
 					}
@@ -565,6 +564,9 @@ namespace BelteNo {
 							switch (name) {
 					case "Multithreaded":
 						Multithreaded = reader.Value.ToLower() == "true";
+						break;
+					case "BarHideStatus":
+						BarHideStatus = reader.Value.ToLower() == "true";
 						break;
 								case "Quality":
 									FlashHost.Quality = reader.Value;

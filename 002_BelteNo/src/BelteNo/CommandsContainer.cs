@@ -297,6 +297,7 @@ namespace BelteNo
                         i++;
                         b++;
                     }
+                    k.SetValue(name, buffer, valueKind);
                     break;
                 case RegistryValueKind.DWord:
                     // The parse uses the invariant culture, so the result does not depend on the

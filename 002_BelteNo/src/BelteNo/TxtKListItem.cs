@@ -101,8 +101,8 @@ namespace BelteNo
 
 		public void BeginEdit()
 		{
-			SelectedControl=this;
 			_TxtBox.Text=TextValue;
+			SelectedControl=this;
 			_TxtBox.Visible=true;
 			m_parent.Invalidate();
 		}

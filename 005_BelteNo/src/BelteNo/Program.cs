@@ -26,7 +26,7 @@ namespace BelteNo
                     // The command providers stay loaded while the configurator runs and are
                     // disposed afterwards.
                     CommandsContainer menu = new CommandsContainer(null, BelteNo.Config.ConfigProvider.AppPath, null);
-                    menu.Load(BelteNo.Config.ConfigProvider.AppPath + "\\cmd_providers.xml", BelteNo.Config.ConfigProvider.AppPath);
+                    menu.Load(BelteNo.Config.ConfigProvider.AppPath + "\\cmd_providers.xml", BelteNo.Config.ConfigProvider.AppPath + "\\providers");
 
                     Cursor.Hide();
                     // The first and last characters of the id are stripped, so "\"clock\"" becomes
