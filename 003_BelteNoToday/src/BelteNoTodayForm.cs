@@ -27,6 +27,7 @@ namespace BelteNoToday
         public BelteNoTodayForm(IntPtr hWndNative)
         {
             this.hWndNative = hWndNative;
+            InitializeComponent();
         }
 
         protected override void Dispose(bool disposing)

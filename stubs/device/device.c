@@ -175,3 +175,26 @@ BOOL SystemParametersInfo(uint32_t action, uint32_t param, char *buffer, uint32_
 	strcpy(buffer, "PocketPC");
 	return 1;
 }
+
+/* Window metrics and window procedures: there is no native window here. */
+#define SM_CYMENU 15
+#define SOFT_KEY_BAR_HEIGHT 26
+
+int32_t GetSystemMetrics(int32_t index)
+{
+	int32_t value = index == SM_CYMENU ? SOFT_KEY_BAR_HEIGHT : 0;
+	say("GetSystemMetrics index=%d -> %d", index, value);
+	return value;
+}
+
+intptr_t SetWindowLong(intptr_t hwnd, int32_t index, intptr_t value)
+{
+	say("SetWindowLong hwnd=%ld index=%d value=%p", (long)hwnd, index, (void *)value);
+	return 0;
+}
+
+int32_t CallWindowProc(intptr_t proc, intptr_t hwnd, uint32_t msg, uint32_t wparam, uint32_t lparam)
+{
+	say("CallWindowProc proc=%p hwnd=%ld msg=0x%x wparam=%u lparam=%u", (void *)proc, (long)hwnd, msg, wparam, lparam);
+	return 0;
+}

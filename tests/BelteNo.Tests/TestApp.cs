@@ -30,7 +30,7 @@ namespace BelteNo.Tests
 		/// </summary>
 		public static void Reset()
 		{
-			foreach (string folder in new[] { "layouts", "cfg", "icons", "widgets", "installed", "providers", "configurators", "custom", "scratch" })
+			foreach (string folder in new[] { "layouts", "cfg", "icons", "widgets", "installed", "providers", "configurators", "custom", "scratch", "install" })
 			{
 				if (Directory.Exists(Path.Combine(Dir, folder)))
 					Directory.Delete(Path.Combine(Dir, folder), true);
@@ -151,13 +151,16 @@ namespace BelteNo.Tests
 			timer.Interval = 50;
 			timer.Tick += delegate
 			{
-				Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !(f is MainForm) && !answered.Contains(f));
+				Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Modal && !answered.Contains(f));
 				if (dialog == null)
 					return;
 				answered.Add(dialog);
 				FieldInfo text = dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
 				messages.Add(text != null ? (string)text.GetValue(dialog) : dialog.Text);
-				answer(dialog);
+				if (dialog.InvokeRequired)
+					dialog.Invoke(new Action(() => answer(dialog)));
+				else
+					answer(dialog);
 			};
 			timer.Start();
 			try

@@ -75,8 +75,8 @@ namespace BelteNo
     private static bool IsContained(string baseDir, string relative)
     {
       try {
-        string root = Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "." : baseDir).TrimEnd('\\') + "\\";
-        string full = Path.GetFullPath(root + relative);
+        string root = Path.GetFullPath((string.IsNullOrEmpty(baseDir) ? "." : baseDir).Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        string full = Path.GetFullPath((root + relative).Replace('\\', Path.DirectorySeparatorChar));
         return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
       } catch {
         return false;
@@ -163,7 +163,7 @@ namespace BelteNo
       LastError = null;
       bool ForceUninstall = false;
       string AppPath = ConfigProvider.AppPath;
-      string WidgetDir = Path.GetDirectoryName(manifest);
+      string WidgetDir = Path.GetDirectoryName(manifest.Replace('\\', Path.DirectorySeparatorChar));
       XmlTextReader doc = null;
       if (!Directory.Exists(AppPath + "\\custom\\"))
         Directory.CreateDirectory(AppPath + "\\custom\\");
@@ -585,7 +585,7 @@ namespace BelteNo
     public static bool InstallProvider(string manifest, Dictionary<string, PInfo> provs, EventHandler Progress)
     {
       string AppPath = ConfigProvider.AppPath;
-      string ProvDir = Path.GetDirectoryName(manifest);
+      string ProvDir = Path.GetDirectoryName(manifest.Replace('\\', Path.DirectorySeparatorChar));
       XmlTextReader doc = null;
       if (Progress != null)
         Progress(null, EventArgs.Empty);
