@@ -3,11 +3,19 @@
  * import), built as libdevice.so and mapped with Mono's dllmap. Each call does the device's plain
  * part and writes one line to standard error naming the call and its arguments.
  */
+#include <ctype.h>
+#include <dirent.h>
 #include <pthread.h>
+#include <spawn.h>
 #include <stdarg.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
+#include <strings.h>
+#include <sys/wait.h>
+#include <time.h>
+#include <unistd.h>
 
 typedef int BOOL;
 typedef uint16_t WCHAR;
@@ -15,6 +23,8 @@ typedef uint16_t WCHAR;
 #define WAIT_FAILED 0xFFFFFFFFu
 #define MAX_QUEUES 64
 #define QUEUE_BASE 0x1000
+#define PROCESS_BASE 0x10000000
+#define THREAD_BASE 0x20000000
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t changed = PTHREAD_COND_INITIALIZER;
@@ -96,10 +106,15 @@ BOOL ReadMsgQueue(intptr_t queue, uint8_t *buffer, int32_t size, int32_t *read, 
 }
 
 /* A queue blocks its waiter until the queue is closed. */
+static uint32_t wait_process(intptr_t h, uint32_t milliseconds);
+static void close_process(intptr_t h);
+
 uint32_t WaitForSingleObject(intptr_t h, uint32_t milliseconds)
 {
 	int i;
 	say("WaitForSingleObject handle=%ld milliseconds=%u", (long)h, milliseconds);
+	if (h >= PROCESS_BASE)
+		return wait_process(h, milliseconds);
 	pthread_mutex_lock(&lock);
 	i = queue_index(h);
 	while (i >= 0 && queue_open[i])
@@ -112,6 +127,10 @@ BOOL CloseHandle(intptr_t h)
 {
 	int i;
 	say("CloseHandle handle=%ld", (long)h);
+	if (h >= PROCESS_BASE) {
+		close_process(h);
+		return 1;
+	}
 	pthread_mutex_lock(&lock);
 	i = queue_index(h);
 	if (i >= 0) {
@@ -196,5 +215,349 @@ intptr_t SetWindowLong(intptr_t hwnd, int32_t index, intptr_t value)
 int32_t CallWindowProc(intptr_t proc, intptr_t hwnd, uint32_t msg, uint32_t wparam, uint32_t lparam)
 {
 	say("CallWindowProc proc=%p hwnd=%ld msg=0x%x wparam=%u lparam=%u", (void *)proc, (long)hwnd, msg, wparam, lparam);
+	return 0;
+}
+
+/* Processes: a program the phone would start is started here, an .exe through Mono. */
+#define STILL_ACTIVE 259
+#define WAIT_TIMEOUT 0x102
+#define MAX_PROCESSES 64
+
+extern char **environ;
+static struct { pid_t pid; int exited; int code; } processes[MAX_PROCESSES];
+
+static void unix_path(char *path)
+{
+	for (; *path; path++)
+		if (*path == '\\')
+			*path = '/';
+}
+
+static int process_slot(intptr_t h)
+{
+	int i;
+	for (i = 0; i < MAX_PROCESSES; i++)
+		if (processes[i].pid != 0 && processes[i].pid == (pid_t)(h - PROCESS_BASE))
+			return i;
+	return -1;
+}
+
+/* Reaps the process once it has ended; returns whether it has. */
+static int process_ended(int slot)
+{
+	int status;
+	if (!processes[slot].exited && waitpid(processes[slot].pid, &status, WNOHANG) == processes[slot].pid) {
+		processes[slot].exited = 1;
+		processes[slot].code = WIFEXITED(status) ? WEXITSTATUS(status) : 1;
+	}
+	return processes[slot].exited;
+}
+
+typedef struct { intptr_t hProcess, hThread, ProcessID, ThreadID; } PROCESS_INFORMATION;
+
+BOOL CreateProcess(const char *image, const char *cmdLine, void *processAttributes, void *threadAttributes,
+		   int32_t inherit, int32_t flags, void *environment, void *directory, uint8_t *startup,
+		   PROCESS_INFORMATION *info)
+{
+	char program[4096], line[4096], *argv[64], *token;
+	int argc = 0, slot;
+	size_t length;
+	pid_t pid;
+	snprintf(program, sizeof program, "%s", image ? image : "");
+	snprintf(line, sizeof line, "%s", cmdLine ? cmdLine : "");
+	unix_path(program);
+	say("CreateProcess image=%s cmdLine=%s", program, line);
+	length = strlen(program);
+	if (length > 4 && strcasecmp(program + length - 4, ".exe") == 0)
+		argv[argc++] = "mono";
+	argv[argc++] = program;
+	for (token = strtok(line, " "); token != NULL && argc < 63; token = strtok(NULL, " "))
+		argv[argc++] = token;
+	argv[argc] = NULL;
+	if (posix_spawnp(&pid, argv[0], NULL, NULL, argv, environ) != 0)
+		return 0;
+	pthread_mutex_lock(&lock);
+	for (slot = 0; slot < MAX_PROCESSES && processes[slot].pid != 0; slot++)
+		;
+	if (slot < MAX_PROCESSES) {
+		processes[slot].pid = pid;
+		processes[slot].exited = 0;
+	}
+	pthread_mutex_unlock(&lock);
+	info->hProcess = PROCESS_BASE + pid;
+	info->hThread = THREAD_BASE + pid;
+	info->ProcessID = pid;
+	info->ThreadID = pid;
+	return 1;
+}
+
+static uint32_t wait_process(intptr_t h, uint32_t milliseconds)
+{
+	struct timespec tick = { 0, 10000000 };
+	uint32_t waited = 0;
+	int slot = process_slot(h);
+	if (slot < 0)
+		return WAIT_FAILED;
+	while (!process_ended(slot)) {
+		if (milliseconds != 0xFFFFFFFFu && waited >= milliseconds)
+			return WAIT_TIMEOUT;
+		nanosleep(&tick, NULL);
+		waited += 10;
+	}
+	return 0;
+}
+
+static void close_process(intptr_t h)
+{
+	int slot = process_slot(h);
+	if (slot >= 0) {
+		process_ended(slot);
+		processes[slot].pid = 0;
+	}
+}
+
+BOOL GetExitCodeProcess(intptr_t h, int32_t *code)
+{
+	int slot = process_slot(h);
+	if (slot < 0)
+		return 0;
+	*code = process_ended(slot) ? processes[slot].code : STILL_ACTIVE;
+	say("GetExitCodeProcess handle=%ld -> %d", (long)h, *code);
+	return 1;
+}
+
+int32_t GetLastError(void)
+{
+	say("GetLastError -> 0");
+	return 0;
+}
+
+intptr_t GetDesktopWindow(void)
+{
+	say("GetDesktopWindow -> 1");
+	return 1;
+}
+
+/* The process walk: this machine's processes, a program that Mono runs named after its .exe. */
+#define MAX_SNAPSHOTS 16
+#define MAX_ENTRIES 4096
+
+typedef struct {
+	uint32_t dwSize, cntUsage, th32ProcessID;
+	intptr_t th32DefaultHeapID;
+	uint32_t th32ModuleID, cntThreads, th32ParentProcessID;
+	int32_t pcPriClassBase;
+	uint32_t dwFlags;
+	char szExeFile[260];
+	uint32_t th32MemoryBase, th32AccessKey;
+} PROCESSENTRY32;
+
+typedef struct { int count, next; pid_t pids[MAX_ENTRIES]; char names[MAX_ENTRIES][64]; } snapshot;
+static snapshot *snapshots[MAX_SNAPSHOTS];
+
+static const char *base_name(char *path)
+{
+	char *slash;
+	unix_path(path);
+	slash = strrchr(path, '/');
+	return slash ? slash + 1 : path;
+}
+
+static void process_name(pid_t pid, char *name, size_t size)
+{
+	char path[64], args[4096], *arg;
+	size_t length = 0;
+	FILE *file;
+	snprintf(path, sizeof path, "/proc/%d/cmdline", (int)pid);
+	name[0] = 0;
+	if ((file = fopen(path, "rb")) == NULL)
+		return;
+	length = fread(args, 1, sizeof args - 1, file);
+	fclose(file);
+	args[length] = 0;
+	if (length == 0)
+		return;
+	snprintf(name, size, "%s", base_name(args));
+	if (strncmp(name, "mono", 4) != 0)
+		return;
+	for (arg = args + strlen(args) + 1; arg < args + length; arg += strlen(arg) + 1) {
+		size_t n = strlen(arg);
+		if (n > 4 && strcasecmp(arg + n - 4, ".exe") == 0) {
+			snprintf(name, size, "%s", base_name(arg));
+			return;
+		}
+	}
+}
+
+int32_t CreateToolhelp32Snapshot(uint32_t flags, uint32_t processId)
+{
+	DIR *proc;
+	struct dirent *entry;
+	snapshot *shot;
+	int h;
+	for (h = 0; h < MAX_SNAPSHOTS && snapshots[h] != NULL; h++)
+		;
+	if (h == MAX_SNAPSHOTS || (proc = opendir("/proc")) == NULL || (shot = calloc(1, sizeof *shot)) == NULL)
+		return -1;
+	while ((entry = readdir(proc)) != NULL && shot->count < MAX_ENTRIES) {
+		if (!isdigit((unsigned char)entry->d_name[0]))
+			continue;
+		shot->pids[shot->count] = atoi(entry->d_name);
+		process_name(shot->pids[shot->count], shot->names[shot->count], sizeof shot->names[0]);
+		shot->count++;
+	}
+	closedir(proc);
+	snapshots[h] = shot;
+	say("CreateToolhelp32Snapshot flags=0x%x processId=%u -> %d (%d processes)", flags, processId, h + 1, shot->count);
+	return h + 1;
+}
+
+static BOOL next_process(int32_t h, PROCESSENTRY32 *entry, int first)
+{
+	snapshot *shot = (h >= 1 && h <= MAX_SNAPSHOTS) ? snapshots[h - 1] : NULL;
+	if (shot == NULL)
+		return 0;
+	if (first)
+		shot->next = 0;
+	if (shot->next >= shot->count)
+		return 0;
+	entry->th32ProcessID = shot->pids[shot->next];
+	entry->cntThreads = 1;
+	snprintf(entry->szExeFile, sizeof entry->szExeFile, "%s", shot->names[shot->next]);
+	shot->next++;
+	return 1;
+}
+
+BOOL Process32First(int32_t h, PROCESSENTRY32 *entry)
+{
+	say("Process32First snapshot=%d", h);
+	return next_process(h, entry, 1);
+}
+
+BOOL Process32Next(int32_t h, PROCESSENTRY32 *entry)
+{
+	BOOL found = next_process(h, entry, 0);
+	say("Process32Next snapshot=%d -> %s", h, found ? entry->szExeFile : "(end)");
+	return found;
+}
+
+BOOL CloseToolhelp32Snapshot(int32_t h)
+{
+	say("CloseToolhelp32Snapshot snapshot=%d", h);
+	if (h < 1 || h > MAX_SNAPSHOTS || snapshots[h - 1] == NULL)
+		return 0;
+	free(snapshots[h - 1]);
+	snapshots[h - 1] = NULL;
+	return 1;
+}
+
+/* File versions: the version resource of a Windows executable file (a PE image). */
+static uint32_t u16(const uint8_t *p) { return p[0] | p[1] << 8; }
+static uint32_t u32(const uint8_t *p) { return p[0] | p[1] << 8 | p[2] << 16 | (uint32_t)p[3] << 24; }
+
+/* The first entry of a resource directory with the given id (any id when id is 0). */
+static long resource_entry(const uint8_t *rsrc, long size, long dir, uint32_t id)
+{
+	long entries, i;
+	if (dir < 0 || dir + 16 > size)
+		return -1;
+	entries = u16(rsrc + dir + 12) + u16(rsrc + dir + 14);
+	for (i = 0; i < entries && dir + 16 + i * 8 + 8 <= size; i++) {
+		const uint8_t *entry = rsrc + dir + 16 + i * 8;
+		if (id == 0 || u32(entry) == id)
+			return u32(entry + 4) & 0x7FFFFFFF;
+	}
+	return -1;
+}
+
+static uint8_t *read_version(const char *name, uint32_t *length)
+{
+	char path[4096];
+	uint8_t *image = NULL, *version = NULL;
+	long size, pe, optional, sections, i, rsrc_rva, rsrc_off = -1, rsrc_size = 0, rva_delta = 0, dir;
+	FILE *file;
+	snprintf(path, sizeof path, "%s", name ? name : "");
+	unix_path(path);
+	if ((file = fopen(path, "rb")) == NULL)
+		return NULL;
+	fseek(file, 0, SEEK_END);
+	size = ftell(file);
+	fseek(file, 0, SEEK_SET);
+	if (size < 0x40 || (image = malloc(size)) == NULL || fread(image, 1, size, file) != (size_t)size)
+		goto done;
+	pe = u32(image + 0x3c);
+	if (pe + 24 > size || memcmp(image + pe, "PE\0\0", 4) != 0)
+		goto done;
+	optional = pe + 24;
+	sections = optional + u16(image + pe + 20);
+	dir = optional + (u16(image + optional) == 0x20b ? 112 : 96) + 2 * 8;
+	if (dir + 8 > size)
+		goto done;
+	rsrc_rva = u32(image + dir);
+	for (i = 0; i < (long)u16(image + pe + 6) && sections + i * 40 + 40 <= size; i++) {
+		const uint8_t *section = image + sections + i * 40;
+		uint32_t va = u32(section + 12), raw_size = u32(section + 16);
+		if (rsrc_rva >= va && rsrc_rva < va + raw_size) {
+			rsrc_off = u32(section + 20) + (rsrc_rva - va);
+			rsrc_size = raw_size - (rsrc_rva - va);
+			rva_delta = (long)u32(section + 20) - (long)va;
+		}
+	}
+	if (rsrc_rva == 0 || rsrc_off < 0 || rsrc_off + rsrc_size > size)
+		goto done;
+	dir = resource_entry(image + rsrc_off, rsrc_size, 0, 16);
+	dir = resource_entry(image + rsrc_off, rsrc_size, dir, 0);
+	dir = resource_entry(image + rsrc_off, rsrc_size, dir, 0);
+	if (dir < 0 || dir + 8 > rsrc_size)
+		goto done;
+	{
+		long data = u32(image + rsrc_off + dir) + rva_delta;
+		*length = u32(image + rsrc_off + dir + 4);
+		if (data < 0 || data + *length > size || (version = malloc(*length)) == NULL)
+			goto done;
+		memcpy(version, image + data, *length);
+	}
+done:
+	free(image);
+	fclose(file);
+	return version;
+}
+
+int32_t GetFileVersionInfoSize(const char *name, int32_t *handle)
+{
+	uint32_t length = 0;
+	uint8_t *version = read_version(name, &length);
+	free(version);
+	*handle = 0;
+	say("GetFileVersionInfoSize file=%s -> %u", name ? name : "(null)", version ? length : 0);
+	return version ? (int32_t)length : 0;
+}
+
+BOOL GetFileVersionInfo(const char *name, int32_t handle, int32_t size, uint8_t *buffer)
+{
+	uint32_t length = 0;
+	uint8_t *version = read_version(name, &length);
+	say("GetFileVersionInfo file=%s size=%d", name ? name : "(null)", size);
+	if (version == NULL)
+		return 0;
+	memcpy(buffer, version, length < (uint32_t)size ? length : (uint32_t)size);
+	free(version);
+	return 1;
+}
+
+/* Only the root block, "\": the fixed file information that follows the block's key. */
+BOOL VerQueryValue(uint8_t *buffer, const char *block, uint8_t **value, int32_t *length)
+{
+	uint32_t offset;
+	say("VerQueryValue block=%s", block ? block : "(null)");
+	if (block == NULL || strcmp(block, "\\") != 0)
+		return 0;
+	for (offset = 0; offset + 52 <= u16(buffer); offset += 4) {
+		if (u32(buffer + offset) == 0xFEEF04BDu) {
+			*value = buffer + offset;
+			*length = 52;
+			return 1;
+		}
+	}
 	return 0;
 }

@@ -25,6 +25,14 @@ namespace BelteNo.Tests
 		public StringWriter Out = new StringWriter();
 		private TextWriter console;
 
+		static TestApp()
+		{
+			// The test host's first application domain lives in the SDK's folder; a program's first
+			// domain lives in its app folder, which the domains that it creates inherit.
+			AppDomainSetup setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AppDomain.CurrentDomain);
+			setup.ApplicationBase = Dir;
+		}
+
 		/// <summary>
 		/// Lays the shipped data anew over the test folder.
 		/// </summary>
@@ -274,6 +282,34 @@ namespace BelteNo.Tests
 
 		public void Dispose()
 		{
+			TestConfigurator.Log("Dispose");
+		}
+	}
+
+	/// <summary>
+	/// A widget's configurator plug-in that writes each call into scratch\calls.log.
+	/// </summary>
+	public class TestConfigurator : IConfigurator
+	{
+		public static void Log(string line)
+		{
+			File.AppendAllText(Path.Combine(BelteNo.Config.ConfigProvider.AppPath, "scratch", "calls.log"), line + "\n");
+		}
+
+		public static string[] Calls()
+		{
+			string log = Path.Combine(TestApp.Dir, "scratch", "calls.log");
+			return File.Exists(log) ? File.ReadAllLines(log) : new string[0];
+		}
+
+		public void Open(string AppPath)
+		{
+			Log("Open " + AppPath);
+		}
+
+		public void Uninstalling(bool updating)
+		{
+			Log("Uninstalling " + updating);
 		}
 	}
 }

@@ -37,6 +37,7 @@ namespace BelteNo
     extern static uint WaitForSingleObject(IntPtr hHandle, uint dwMilliseconds);
     [DllImport("coredll.dll", SetLastError = true)]
     private static extern int GetExitCodeProcess(IntPtr hProcess, ref int lpExitCode);
+    [StructLayout(LayoutKind.Sequential)]
     public class ProcessInfo
     {
       public IntPtr hProcess, hThread, ProcessID, ThreadID;

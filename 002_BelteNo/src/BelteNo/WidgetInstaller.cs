@@ -437,7 +437,7 @@ namespace BelteNo
           } else {
             if (wi.Configurator != null) {
               AppDomain Domain = AppDomain.CreateDomain("ConfigDomain", null);
-              Domain.ExecuteAssembly(System.Reflection.Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName, null, new string[] { "-confup", "\"" + wi.Configurator + "\"" });
+              Domain.ExecuteAssembly(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName) + "\\WInstaller.exe", null, new string[] { "-confup", "\"" + wi.Configurator + "\"" });
               AppDomain.Unload(Domain);
             }
           }

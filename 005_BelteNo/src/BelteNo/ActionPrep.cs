@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using Microsoft.WindowsCE.Forms; 
 using Microsoft.Win32;
 using System.Threading;
+using Message = Microsoft.WindowsCE.Forms.Message;
 
 namespace BelteNo
 {
