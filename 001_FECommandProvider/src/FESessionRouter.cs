@@ -70,7 +70,7 @@ namespace FECommandProvider {
 
             TaskHandler = new ListChangedEventHandler(TaskItems_ListChanged);
             AppointmetHandler = new ListChangedEventHandler(AppointmentsItems_ListChanged);
-            ContactHandler = new ListChangedEventHandler(TaskItems_ListChanged);
+            ContactHandler = new ListChangedEventHandler(ContactItems_ListChanged);
 
             // Due time and period are both Infinite, so this timer never fires until it is
             // changed.
@@ -218,6 +218,35 @@ namespace FECommandProvider {
 
             c.Dispose();
 
+            return ret;
+        }
+
+        /// <summary>
+        /// The next count appointments from now in start order, as "|Subject|Start" each, the date
+        /// in the given format or MM/dd/yyyy; a single "|" when there is none.
+        /// </summary>
+        public string GetNextAppointments(int count, string format) {
+            if (format == null) format = "MM/dd/yyyy";
+
+            AppointmentCollection c = _session.Appointments.Items.Restrict("[Start] >= \"" + DateTime.Now.ToString() + "\"");
+            c.Sort("Start", false);
+
+            System.Collections.Generic.List<Ocurrence> next = new System.Collections.Generic.List<Ocurrence>();
+            foreach (Appointment a in c) {
+                if (next.Count == count) break;
+                Ocurrence o = new Ocurrence();
+                o.Start = a.Start;
+                o.Subject = a.Subject;
+                next.Add(o);
+            }
+            c.Dispose();
+
+            if (next.Count == 0) return "|";
+
+            string ret = "";
+            foreach (Ocurrence o in next) {
+                ret += "|" + o.Subject + "|" + o.Start.ToString(format);
+            }
             return ret;
         }
 

@@ -237,7 +237,11 @@ namespace FECommandProvider
 
             WebRequest wr = null;
             WebResponse response = null;
-            String target = "http://www.google.com//ig/cities?ver=1&country=" + ((BelteNo.ListItem)CboCountry.SelectedItem).Value;
+            // cfg\location.xml may point the city list elsewhere with its CitiesUrl key.
+            String source = BelteNo.Config.ConfigProvider.GetConfig(AppPath + "\\cfg\\location.xml", "CitiesUrl");
+            if (source == "")
+                source = "http://www.google.com//ig/cities?ver=1&country=";
+            String target = source + ((BelteNo.ListItem)CboCountry.SelectedItem).Value;
             try
             {
                 // The list is cleared before the request, so a failed download leaves no stale

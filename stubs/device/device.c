@@ -561,3 +561,147 @@ BOOL VerQueryValue(uint8_t *buffer, const char *block, uint8_t **value, int32_t 
 	}
 	return 0;
 }
+
+/* Radios (ossvcs): a phone, a Bluetooth and a WiFi radio whose states are kept here. */
+typedef struct RDD {
+	WCHAR *pszDeviceName, *pszDisplayName;
+	int32_t dwState, dwDesired, DeviceType;
+	struct RDD *pNext;
+} RDD;
+
+static const char *radio_names[3] = { "RIL", "MSBT", "WLAN1" };
+static const char *radio_display[3] = { "Phone", "Bluetooth", "Wi-Fi" };
+static const int32_t radio_types[3] = { 2, 3, 1 };
+static int32_t radio_states[3] = { 1, 0, 1 };
+
+static WCHAR *wide(const char *text)
+{
+	size_t i, n = strlen(text);
+	WCHAR *out = calloc(n + 1, sizeof(WCHAR));
+	for (i = 0; i < n; i++)
+		out[i] = (unsigned char)text[i];
+	return out;
+}
+
+int32_t GetWirelessDevices(RDD **devices, int32_t flags)
+{
+	RDD *list = NULL;
+	int i;
+	pthread_mutex_lock(&lock);
+	for (i = 2; i >= 0; i--) {
+		RDD *device = calloc(1, sizeof(RDD));
+		device->pszDeviceName = wide(radio_names[i]);
+		device->pszDisplayName = wide(radio_display[i]);
+		device->dwState = device->dwDesired = radio_states[i];
+		device->DeviceType = radio_types[i];
+		device->pNext = list;
+		list = device;
+	}
+	pthread_mutex_unlock(&lock);
+	*devices = list;
+	say("GetWirelessDevices flags=%d -> phone=%d bluetooth=%d wifi=%d", flags, radio_states[0], radio_states[1], radio_states[2]);
+	return 0;
+}
+
+int32_t FreeDevicesList(RDD *devices)
+{
+	say("FreeDevicesList");
+	while (devices != NULL) {
+		RDD *next = devices->pNext;
+		free(devices->pszDeviceName);
+		free(devices->pszDisplayName);
+		free(devices);
+		devices = next;
+	}
+	return 0;
+}
+
+int32_t ChangeRadioState(RDD *device, int32_t state, int32_t save)
+{
+	int i;
+	say("ChangeRadioState type=%d state=%d save=%d", device->DeviceType, state, save);
+	pthread_mutex_lock(&lock);
+	for (i = 0; i < 3; i++)
+		if (radio_types[i] == device->DeviceType)
+			radio_states[i] = device->dwState = state != 0;
+	pthread_mutex_unlock(&lock);
+	return 0;
+}
+
+/* Device power: D0 powers the WiFi adapter up, D4 down. */
+int32_t SetDevicePower(const char *device, int32_t flags, int32_t state)
+{
+	size_t n = strlen(device), m = strlen(radio_names[2]);
+	say("SetDevicePower device=%s flags=%d state=D%d", device, flags, state);
+	if (n >= m && strcmp(device + n - m, radio_names[2]) == 0 && (state == 0 || state == 4)) {
+		pthread_mutex_lock(&lock);
+		radio_states[2] = state == 0;
+		pthread_mutex_unlock(&lock);
+	}
+	return 0;
+}
+
+/* Sounds (aygshell): the profile handed to SndSetSound is kept for SndGetSound. */
+typedef struct { WCHAR szPathName[260], szDisplayName[260]; int32_t sstType; } SNDFILEINFO;
+static int32_t sound_type;
+
+uint32_t SndSetSound(int32_t event, SNDFILEINFO *info, int32_t suppressUI)
+{
+	say("SndSetSound event=%d type=%d suppressUI=%d", event, info->sstType, suppressUI);
+	sound_type = info->sstType;
+	return 0;
+}
+
+uint32_t SndGetSound(int32_t event, SNDFILEINFO *info)
+{
+	say("SndGetSound event=%d -> type=%d", event, sound_type);
+	info->sstType = sound_type;
+	return 0;
+}
+
+/* Registry notifications (aygshell): the request is kept; no native notification comes here. */
+int32_t RegistryNotifyCallback(intptr_t root, const char *key, const char *value, void *callback,
+			       uint32_t data, void *condition, intptr_t *notify)
+{
+	static intptr_t next = 0x3000;
+	*notify = __sync_add_and_fetch(&next, 1);
+	say("RegistryNotifyCallback root=0x%lx key=%s value=%s -> %ld", (long)(uint32_t)root, key, value, (long)*notify);
+	return 0;
+}
+
+int32_t RegistryCloseNotification(intptr_t notify)
+{
+	say("RegistryCloseNotification handle=%ld", (long)notify);
+	return 0;
+}
+
+/* The phone program and the shell. */
+int32_t PhoneShowCallLog(int32_t filter)
+{
+	say("PhoneShowCallLog filter=%d", filter);
+	return 0;
+}
+
+#define CSIDL_PROGRAM_FILES 0x26
+
+BOOL SHGetSpecialFolderPath(intptr_t owner, char *path, int32_t folder, BOOL create)
+{
+	say("SHGetSpecialFolderPath folder=0x%x", folder);
+	if (folder != CSIDL_PROGRAM_FILES)
+		return 0;
+	strcpy(path, "\\Program Files");
+	return 1;
+}
+
+/* No native window has the title asked for. */
+intptr_t FindWindow(const char *className, const char *windowName)
+{
+	say("FindWindow class=%s window=%s -> 0", className ? className : "(null)", windowName ? windowName : "(null)");
+	return 0;
+}
+
+BOOL SetForegroundWindow(intptr_t hwnd)
+{
+	say("SetForegroundWindow hwnd=%ld", (long)hwnd);
+	return hwnd != 0;
+}

@@ -147,7 +147,7 @@ namespace BelteNo
                         {
                             // After the MoveToAttribute call above, reader.Value holds the
                             // Assembly attribute.
-                            Assembly a = Assembly.LoadFrom(assPath + "\\" + reader.Value);
+                            Assembly a = Assembly.LoadFrom((assPath + "\\" + reader.Value).Replace('\\', System.IO.Path.DirectorySeparatorChar));
                             if (a == null)
                             {
                                 MessageBox.Show("Could not Load Assembly on Provider definition. Line:" + reader.LineNumber);
