@@ -114,10 +114,18 @@ namespace BelteNo.Tests
 		[Fact]
 		public void WidgetCoordinatesParseWithADotWhateverTheCulture()
 		{
+			System.Globalization.CultureInfo culture = Thread.CurrentThread.CurrentCulture;
 			Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("pl-PL");
-			WidgetEventArgs e = new WidgetEventArgs("clock", "10.5", "2");
-			Assert.Equal(10.5f, e.X);
-			Assert.Throws<FormatException>(() => new WidgetEventArgs("clock", "", "2"));
+			try
+			{
+				WidgetEventArgs e = new WidgetEventArgs("clock", "10.5", "2");
+				Assert.Equal(10.5f, e.X);
+				Assert.Throws<FormatException>(() => new WidgetEventArgs("clock", "", "2"));
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
 		}
 	}
 }

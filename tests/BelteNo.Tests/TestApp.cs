@@ -23,7 +23,9 @@ namespace BelteNo.Tests
 		public BelteNoControl Control;
 		public AxShocFEWaveFlash Flash;
 		public StringWriter Out = new StringWriter();
+		public StringWriter Error = new StringWriter();
 		private TextWriter console;
+		private TextWriter consoleError;
 
 		static TestApp()
 		{
@@ -92,7 +94,9 @@ namespace BelteNo.Tests
 		public TestApp()
 		{
 			console = Console.Out;
+			consoleError = Console.Error;
 			Console.SetOut(TextWriter.Synchronized(Out));
+			Console.SetError(TextWriter.Synchronized(Error));
 			Form = new MainForm();
 			Form.Show();
 			Application.DoEvents();
@@ -140,6 +144,7 @@ namespace BelteNo.Tests
 			Form.Dispose();
 			Application.DoEvents();
 			Console.SetOut(console);
+			Console.SetError(consoleError);
 		}
 	}
 
@@ -159,7 +164,7 @@ namespace BelteNo.Tests
 			timer.Interval = 50;
 			timer.Tick += delegate
 			{
-				Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Modal && !answered.Contains(f));
+				Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Modal && !answered.Contains(f));
 				if (dialog == null)
 					return;
 				answered.Add(dialog);
