@@ -177,7 +177,7 @@ namespace BelteNo.Tests
 		[Fact]
 		public void HapticRunsTheVibratorForTheTimeoutAndStopsIt()
 		{
-			TestApp.Setting("HapticTimeout", "100");
+			TestApp.Setting("HapticTimeout", "1000");
 			using (TestApp app = new TestApp())
 			{
 				long mark = NativeLog.Mark();
@@ -185,7 +185,7 @@ namespace BelteNo.Tests
 				app.Line("@ a");
 				Assert.Contains("NLedSetDevice id=2 led=1 state=1", NativeLog.Since(mark));
 				Assert.DoesNotContain("state=0", NativeLog.Since(mark));
-				Thread.Sleep(600);
+				Thread.Sleep(1600);
 				Assert.Contains("NLedSetDevice id=2 led=1 state=0", NativeLog.Since(mark));
 			}
 		}
