@@ -359,12 +359,12 @@ namespace BelteNo.Tests
 					ComboBox cities = dialog.Controls.OfType<ComboBox>().Single(c => c.Name == "CboCity");
 					Assert.Equal(new[] { "Oslo", "Mo i Rana" }, cities.Items.Cast<ListItem>().Select(i => i.Text));
 					cities.SelectedIndex = 1;
-					dialog.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+					Dialogs.Press(dialog, "OK");
 				}));
 				Assert.Equal("Mo+i+Rana,Norway", app.Var("region"));
 				Assert.Equal("Mo+i+Rana,Norway", ConfigProvider.GetConfig(location, "loc"));
 
-				Dialogs.Answer(() => app.Line("SET_REGION region"), Region("Denmark", dialog => dialog.Controls.OfType<Button>().Single(b => b.Text == "Cancel").PerformClick()));
+				Dialogs.Answer(() => app.Line("SET_REGION region"), Region("Denmark", dialog => Dialogs.Press(dialog, "Cancel")));
 				Assert.Equal("Mo+i+Rana,Norway", ConfigProvider.GetConfig(location, "loc"));
 				Assert.Null(Dialogs.Message(() => app.Line("GET_REGION kept")));
 				Assert.Equal("Mo+i+Rana,Norway", app.Var("kept"));
@@ -375,7 +375,7 @@ namespace BelteNo.Tests
 					TextBox city = dialog.Controls.OfType<TextBox>().Single();
 					Assert.True(city.Visible);
 					city.Text = "Aarhus";
-					dialog.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+					Dialogs.Press(dialog, "OK");
 				}));
 				Assert.Equal("Aarhus,Denmark", app.Var("asked"));
 			}

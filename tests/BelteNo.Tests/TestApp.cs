@@ -198,6 +198,11 @@ namespace BelteNo.Tests
 			dialog.Menu.MenuItems.Cast<MenuItem>().Single(m => m.Text == text).PerformClick();
 		}
 
+		public static void Press(Form dialog, string text)
+		{
+			dialog.Controls.OfType<Button>().Single(b => b.Text == text).PerformClick();
+		}
+
 		public static T Find<T>(Control parent) where T : Control
 		{
 			return parent.Controls.OfType<T>().Single();

@@ -142,7 +142,7 @@ namespace BelteNo.Tests
 				+ "<Requires ProviderType=\"BelteNo.Tests.TestProvider\" Version=\"1.0.0\" InstallXml=\"provider_def.xml\"/>"
 				+ "<SimpleConfigurator>City</SimpleConfigurator>"), "weather.png", "weather.swf", "data.txt", "tool.exe");
 			List<string> asked = Dialogs.Answer(() => Assert.True(InstallWidget(manifest), WidgetInstaller.LastError),
-				dialog => dialog.Controls.OfType<Button>().Single(b => b.Text == "Yes").PerformClick());
+				dialog => Dialogs.Press(dialog, "Yes"));
 
 			Assert.Equal(2, asked.Count);
 			Assert.StartsWith("Widget requires to copy an executable file, allow it?", asked[0]);
@@ -190,18 +190,18 @@ namespace BelteNo.Tests
 			string conf = "<Configurator Type=\"BelteNo.Tests.TestConfigurator\" Assembly=\"conf.dll\"/>";
 			Assert.True(InstallWidget(Package("v1", "widget_def.xml", string.Format(Weather, "", "1", conf), "weather.png", "weather.swf", "conf.dll")));
 			List<string> asked = Dialogs.Answer(() => Assert.True(InstallWidget(Package("v2", "widget_def.xml", string.Format(Weather, "", "2", conf), "weather.png", "weather.swf", "conf.dll")), WidgetInstaller.LastError),
-				dialog => dialog.Controls.OfType<Button>().Single(b => b.Text == "Yes").PerformClick());
+				dialog => Dialogs.Press(dialog, "Yes"));
 			Assert.Equal(new[] { "Would you like to upgrade Weather widget current version?" }, asked);
 			Assert.Equal(new[] { "Uninstalling True" }, TestConfigurator.Calls());
 			Assert.Equal("2", WidgetEntry("weather").GetAttribute("Version"));
 
 			Dialogs.Answer(() => Assert.True(InstallWidget(Package("v3", "widget_def.xml", string.Format(Weather, " ForceUninstall=\"true\"", "3", conf), "weather.png", "weather.swf", "conf.dll")), WidgetInstaller.LastError),
-				dialog => dialog.Controls.OfType<Button>().Single(b => b.Text == "Yes").PerformClick());
+				dialog => Dialogs.Press(dialog, "Yes"));
 			Assert.Equal(new[] { "Uninstalling True", "Uninstalling False" }, TestConfigurator.Calls());
 			Assert.Equal("3", WidgetEntry("weather").GetAttribute("Version"));
 
 			Dialogs.Answer(() => Assert.False(InstallWidget(Package("v4", "widget_def.xml", string.Format(Weather, "", "4", conf), "weather.png", "weather.swf", "conf.dll"))),
-				dialog => dialog.Controls.OfType<Button>().Single(b => b.Text == "No").PerformClick());
+				dialog => Dialogs.Press(dialog, "No"));
 			Assert.Equal("3", WidgetEntry("weather").GetAttribute("Version"));
 		}
 
