@@ -213,6 +213,8 @@ namespace FECommandProvider
 
 				case "CONTACT_IMG":
 					args = arguments.Split(',');
+					// System.Drawing writes the jpg by the platform's own path (no-op on the phone).
+					args[1] = args[1].Replace('\\', System.IO.Path.DirectorySeparatorChar);
 					string var = args[1];
 					ses = Outlook.Session;
 					Microsoft.WindowsMobile.PocketOutlook.ContactCollection contacts;
@@ -353,6 +355,7 @@ namespace FECommandProvider
 
 				case "EXTRACT_ICON":
 					args = arguments.Split(',');
+					args[1] = args[1].Replace('\\', System.IO.Path.DirectorySeparatorChar);
 					int outindex = 0;
 					System.Drawing.Bitmap bmp = null;
 					bool isBig = (args.Length < 5) || (args[4] == "true");

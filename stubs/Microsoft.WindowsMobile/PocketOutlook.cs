@@ -74,7 +74,7 @@ namespace Microsoft.WindowsMobile.PocketOutlook
 			get
 			{
 				string file = Text("Picture");
-				return file == null ? null : new Bitmap(Path.Combine(PimStore.Folder, file));
+				return file == null ? null : new Bitmap(Path.Combine(PimStore.Folder, file.Replace('\\', Path.DirectorySeparatorChar)));
 			}
 		}
 	}
@@ -227,7 +227,9 @@ namespace Microsoft.WindowsMobile.PocketOutlook
 
 		internal List<T> Matching(string restriction)
 		{
-			return items.Where(item => Restriction.Matches(item, restriction)).ToList();
+			// A folder's live list reads the store as it is now; a restricted list keeps its items.
+			string now;
+			return (text != null ? Load(out now) : items).Where(item => Restriction.Matches(item, restriction)).ToList();
 		}
 
 		internal string Folder

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
@@ -284,8 +285,14 @@ namespace BelteNo.Tests
 			Assert.Equal("", BelteNo.Config.ConfigProvider.GetConfig(file, "Empty"));
 		}
 
+		private static string[] Entries(KListControl list)
+		{
+			return ((System.Collections.IEnumerable)typeof(KListControl).GetField("m_items", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list))
+				.Cast<KListControl.IKListItem>().Select(i => i.Text).ToArray();
+		}
+
 		[Fact]
-		public void BrowseFilesListsFoldersFirstAndReturnsTheTappedFile()
+		public void BrowseFilesListsFoldersFirstGoesUpAndReturnsTheTappedFile()
 		{
 			string dir = TestApp.Scratch("browse");
 			Directory.CreateDirectory(Path.Combine(dir, "folder"));
@@ -293,25 +300,43 @@ namespace BelteNo.Tests
 			File.WriteAllText(Path.Combine(dir, "b.xml"), "");
 			File.WriteAllText(Path.Combine(dir, "a.txt"), "");
 			File.WriteAllText(Path.Combine(dir, "skip.png"), "");
+			string[] listed = null, inFolder = null, up = null, root = null;
 			using (TestApp app = new TestApp())
 			{
 				app.Start();
 				string line = "BROWSE_FILES " + dir + ",*.xml|*.txt,file";
-				// "..", then the folder, then the files in order: a.txt is the third item.
 				Dialogs.Answer(() => app.Line(line), dialog =>
 				{
 					KListControl list = Dialogs.Find<KListControl>(dialog);
+					listed = Entries(list);
 					Dialogs.Tap(list, 5, 2 * list.ItemHeight + 5);
 				});
+				Assert.Equal(new[] { "...", "folder\\", "a.txt", "b.xml" }, listed);
 				Assert.Equal(Path.Combine(dir, "a.txt"), app.Var("file"));
 				Dialogs.Answer(() => app.Line(line), dialog =>
 				{
 					KListControl list = Dialogs.Find<KListControl>(dialog);
 					Dialogs.Tap(list, 5, list.ItemHeight + 5);
-					Dialogs.Tap(list, 5, list.ItemHeight + 5);
+					inFolder = Entries(list);
+					Dialogs.Tap(list, 5, 5);
+					Dialogs.Tap(list, 5, 3 * list.ItemHeight + 5);
 				});
-				Assert.Equal(Path.Combine(dir, "folder", "inner.txt"), app.Var("file"));
-				Dialogs.Answer(() => app.Line(line), dialog => Dialogs.Menu(dialog, "Cancel"));
+				Assert.Equal(new[] { "...", "inner.txt" }, inFolder);
+				Assert.Equal(Path.Combine(dir, "b.xml"), app.Var("file"));
+				// A start written with \, as the movie builds it from BasePath, goes up to the root.
+				Dialogs.Answer(() => app.Line("BROWSE_FILES " + dir + "\\folder\\,*.xml|*.txt,file"), dialog =>
+				{
+					KListControl list = Dialogs.Find<KListControl>(dialog);
+					Dialogs.Tap(list, 5, 5);
+					up = Entries(list);
+					for (int i = 0; i < 30 && Entries(list)[0] == "..."; i++)
+						Dialogs.Tap(list, 5, 5);
+					root = Entries(list);
+					Dialogs.Menu(dialog, "Cancel");
+				});
+				Assert.Equal(listed, up);
+				Assert.NotEmpty(root);
+				Assert.DoesNotContain(root, e => e == "..." || e.TrimEnd('\\').Contains(Path.DirectorySeparatorChar));
 				Assert.Equal("", app.Var("file"));
 			}
 		}

@@ -94,7 +94,7 @@ namespace BelteNo.Tests
 				+ "</Appointments><Tasks>" + tasks + "</Tasks></Pim>");
 		}
 
-		private const string Anna = "<Contact Oid=\"1\" FileAs=\"Anna Berg\" Mobile=\"+4790000001\" Home=\"22000001\" Business=\"23000001\" Business2=\"23000002\" Picture=\"anna.jpg\"/>";
+		private const string Anna = "<Contact Oid=\"1\" FileAs=\"Anna Berg\" Mobile=\"+4790000001\" Home=\"22000001\" Business=\"23000001\" Business2=\"23000002\" Picture=\"icons\\anna.jpg\"/>";
 		private const string Ole = "<Contact Oid=\"2\" FileAs=\"Ole Dahl\" Home2=\"22000002\"/>";
 
 		[Fact]
@@ -143,14 +143,12 @@ namespace BelteNo.Tests
 				Assert.Equal("|Late|" + today.AddDays(-9).ToString("dd.MM") + "|" + today.AddDays(-2).ToString("dd.MM"), app.Var("late"));
 				Assert.StartsWith("|Now|", app.Var("now"));
 				Assert.Equal("|Now|" + today.AddDays(-10).ToString("dd") + "|" + today.ToString("dd") + "|Late|" + today.AddDays(-9).ToString("dd") + "|" + today.AddDays(-2).ToString("dd"), app.Var("bystart"));
-			}
-			Pim("", "", "");
-			using (TestApp app = new TestApp())
-			{
-				app.Start();
+
+				// The store is read as it is now, with nothing subscribed.
+				Pim("", "<Appointment Oid=\"14\" Subject=\"Added\" Start=\"" + Iso(today.AddDays(2)) + "\"/>", "");
 				app.Line("GET_APPOINTMENTS next,2");
 				app.Line("GET_TASKS all,all");
-				Assert.Equal("|", app.Var("next"));
+				Assert.Equal("|Added|" + today.AddDays(2).ToString("MM/dd/yyyy"), app.Var("next"));
 				Assert.Equal("|", app.Var("all"));
 			}
 		}
@@ -187,18 +185,20 @@ namespace BelteNo.Tests
 		{
 			Pim(Anna + Ole, "", "");
 			using (Bitmap picture = new Bitmap(64, 48))
-				picture.Save(Path.Combine(TestApp.Dir, "anna.jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
+				picture.Save(Path.Combine(TestApp.Dir, "icons", "anna.jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
 			string image = TestApp.Scratch("contact.jpg");
+			// The movie builds the file's name from BasePath, with \.
+			string asked = TestApp.Dir + "\\scratch\\contact.jpg";
 			using (TestApp app = new TestApp())
 			{
 				app.Start();
 				app.Line("CONTACT_INFO 1,info");
 				Assert.Equal("+4790000001|22000001|2300000123000002", app.Var("info"));
-				app.Line("CONTACT_IMG 1," + image + ",img,32,32,false");
+				app.Line("CONTACT_IMG 1," + asked + ",img,32,32,false");
 				Assert.Equal("+4790000001|22000001|2300000123000002|true", app.Var("img"));
 				using (Bitmap saved = new Bitmap(image))
 					Assert.Equal(new Size(32, 32), saved.Size);
-				app.Line("CONTACT_IMG 2," + image + ",img,32,32,false");
+				app.Line("CONTACT_IMG 2," + asked + ",img,32,32,false");
 				Assert.Equal("|22000002||false", app.Var("img"));
 
 				Dialogs.Answer(() => app.Line("SELECT_EXISTING_CONTACT chosen"), dialog =>
@@ -220,6 +220,9 @@ namespace BelteNo.Tests
 					"MessagingApplication.DisplayComposeForm account=SMS to=+4790000001", "MessagingApplication.DisplayComposeForm account=SMS to=5551234",
 					"MessagingApplication.SwitchToAccount account=SMS" },
 					app.Error.ToString().Replace("\r", "").Split('\n').Where(l => l != ""));
+				Pim(Anna.Replace("+4790000001", "+4790000009") + Ole, "", "");
+				app.Line("CONTACT_INFO 1,info");
+				Assert.Equal("+4790000009|22000001|2300000123000002", app.Var("info"));
 			}
 		}
 
@@ -303,7 +306,7 @@ namespace BelteNo.Tests
 				Assert.False(File.Exists(inside));
 				Assert.True(File.Exists(outside));
 
-				app.Line("EXTRACT_ICON " + exe + "," + jpg + ",icon,false");
+				app.Line("EXTRACT_ICON " + exe + "," + TestApp.Dir + "\\scratch\\icon.jpg,icon,false");
 				Assert.Equal("true", app.Var("icon"));
 				using (Bitmap saved = new Bitmap(jpg))
 				{

@@ -223,6 +223,26 @@ namespace BelteNo.Tests
 		}
 
 		[Fact]
+		public void AProviderUpgradeKeepsOneEntryAndARequiresWithoutInstallXmlTakesTheInstalledOne()
+		{
+			TestApp.AddTestProvider();
+			Package("weather", "provider_def.xml", string.Format(Provider, "BelteNo.Tests.dll", ""), "BelteNo.Tests.dll");
+			Assert.True(InstallWidget(Package("weather", "widget_def.xml", string.Format(Weather, "", "1",
+				"<Requires ProviderType=\"BelteNo.Tests.TestProvider\" Version=\"1.2.0\" InstallXml=\"provider_def.xml\"/>"), "weather.png", "weather.swf")), WidgetInstaller.LastError);
+			Assert.True(InstallWidget(Package("news", "widget_def.xml", string.Format(Weather, "", "1",
+				"<Requires ProviderType=\"BelteNo.Tests.TestProvider\" Version=\"1.2.3\"/>").Replace("weather", "news"), "news.png", "news.swf")), WidgetInstaller.LastError);
+			XmlDocument config = new XmlDocument();
+			config.Load(Path.Combine(TestApp.Dir, "cmd_providers.xml"));
+			Assert.Equal(new[] { "1.2.3" }, config.SelectNodes("/Providers/Provider[@Type='BelteNo.Tests.TestProvider']").Cast<XmlElement>().Select(e => e.GetAttribute("Version")));
+			Assert.NotNull(WidgetEntry("news"));
+			using (TestApp app = new TestApp())
+			{
+				app.Start();
+				Assert.Equal(new[] { "ProviderInitialized\t" }, app.Events);
+			}
+		}
+
+		[Fact]
 		public void UninstallOptionRemovesTheWidgetAndAllItLeft()
 		{
 			Directory.CreateDirectory(Path.Combine(TestApp.Dir, "custom", "weather", "cache"));

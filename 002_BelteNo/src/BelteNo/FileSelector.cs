@@ -20,6 +20,8 @@ namespace BelteNo
     private KListControl WList;
     private System.Windows.Forms.MenuItem menuItem1;
     private string[] _Patterns=new string[]{"*"} ;
+    // '\' on the phone; the listing hands back paths with the platform's separator.
+    private static readonly char Separator = System.IO.Path.DirectorySeparatorChar;
     public FileSelector()
     {
       //
@@ -67,13 +69,13 @@ namespace BelteNo
         {
           // For a path such as "\Windows", the parent is the root. Cutting at index 0 would give
           // an empty path.
-          if (StartPath.LastIndexOf('\\') == 0)
+          if (StartPath.LastIndexOf(Separator) == 0)
           {
             Navigate("\\");
           }
           else
           {
-            Navigate(StartPath.Substring(0, StartPath.LastIndexOf('\\')));
+            Navigate(StartPath.Substring(0, StartPath.LastIndexOf(Separator)));
           }
         }
         else
@@ -91,8 +93,9 @@ namespace BelteNo
     private void Navigate(string path)
     {
       WList.Clear();
-      // StartPath is kept without a trailing backslash. The path must not be empty.
-      if (path[path.Length - 1] == '\\')
+      path = path.Replace('\\', Separator);
+      // StartPath is kept without a trailing separator. The path must not be empty.
+      if (path[path.Length - 1] == Separator)
       {
         StartPath = path.Substring(0, path.Length - 1);
       }
@@ -103,7 +106,7 @@ namespace BelteNo
       FolderKListItem ki = null;
       string[] Dirs = System.IO.Directory.GetDirectories(path);
       // The root has no parent, so only other folders get a "..." entry.
-      if (path != "\\")
+      if (path != Separator.ToString())
       {
         ki = new FolderKListItem(WList, null, null);
         WList.AddItem("...", "...", ki);
@@ -113,7 +116,7 @@ namespace BelteNo
       {
         ki = new FolderKListItem(WList, null, null);
         // The trailing backslash marks the entry as a folder. Value holds the full path.
-        WList.AddItem(Dir.Substring(Dir.LastIndexOf("\\") + 1) + "\\", Dir, ki);
+        WList.AddItem(Dir.Substring(Dir.LastIndexOf(Separator) + 1) + "\\", Dir, ki);
       }
       Dirs = null;
       List<string> FileNames = GetFilesByPatterns(path);

@@ -446,7 +446,7 @@ namespace BelteNo
       foreach (RequiredProvider req in info.Providers) {
         if (cmdProv.ContainsKey(req.Type)) {
           PInfo ExProv = cmdProv[req.Type];
-          string AssemblyName = GetAssemblyName(req.Manifest);
+          string AssemblyName = req.Manifest == null ? ExProv.AssemblyDll : GetAssemblyName(req.Manifest);
           if (AssemblyName == null) return false;
           if (ExProv.AssemblyDll != AssemblyName) {
             LastError = "There is already a provider with the same type, but on a different assembly.";
@@ -585,7 +585,7 @@ namespace BelteNo
     public static bool InstallProvider(string manifest, Dictionary<string, PInfo> provs, EventHandler Progress)
     {
       string AppPath = ConfigProvider.AppPath;
-      string ProvDir = Path.GetDirectoryName(manifest.Replace('\\', Path.DirectorySeparatorChar));
+      string ProvDir = Path.GetDirectoryName(manifest?.Replace('\\', Path.DirectorySeparatorChar));
       XmlTextReader doc = null;
       if (Progress != null)
         Progress(null, EventArgs.Empty);
@@ -739,7 +739,7 @@ namespace BelteNo
         cp.Commit();
       XmlDocument config = new XmlDocument();
       config.Load(AppPath + "\\cmd_providers.xml");
-      XmlElement el = config.CreateElement("Provider");
+      XmlElement el = (XmlElement)config.DocumentElement.SelectSingleNode("/Providers/Provider[@Type='" + info.Type + "']") ?? config.CreateElement("Provider");
       el.Attributes.Append(config.CreateAttribute("Type"));
       el.Attributes.Append(config.CreateAttribute("Assembly"));
       el.Attributes.Append(config.CreateAttribute("Version"));
@@ -748,9 +748,10 @@ namespace BelteNo
       el.Attributes["Type"].Value = info.Type;
       el.Attributes["Version"].Value = info.Major.ToString() + "." + info.Minor.ToString() + "." + info.Build.ToString();
 
-      config.DocumentElement.AppendChild(el);
+      if (el.ParentNode == null)
+        config.DocumentElement.AppendChild(el);
       config.Save(AppPath + "\\cmd_providers.xml");
-      provs.Add(info.Type, info);     
+      provs[info.Type] = info;
       if (Progress != null)
         Progress(null, EventArgs.Empty);
       return true;
