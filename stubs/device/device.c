@@ -5,6 +5,7 @@
  */
 #include <ctype.h>
 #include <dirent.h>
+#include <dlfcn.h>
 #include <pthread.h>
 #include <spawn.h>
 #include <stdarg.h>
@@ -641,37 +642,152 @@ int32_t SetDevicePower(const char *device, int32_t flags, int32_t state)
 	return 0;
 }
 
-/* Sounds (aygshell): the profile handed to SndSetSound is kept for SndGetSound. */
+/* Mono's embedding API, found in the running program: calls into the program's own managed code. */
+static void *mono(const char *name)
+{
+	return dlsym(RTLD_DEFAULT, name);
+}
+
+/* Sounds (aygshell): setting every event's sound sets the shell's mode, as the phone's shell does,
+ * in the program's own registry (Mono keeps it per process): On and File 0, Vibrate 1, None 2. */
 typedef struct { WCHAR szPathName[260], szDisplayName[260]; int32_t sstType; } SNDFILEINFO;
-static int32_t sound_type;
 
 uint32_t SndSetSound(int32_t event, SNDFILEINFO *info, int32_t suppressUI)
 {
+	void *(*domain_get)(void) = mono("mono_domain_get");
+	void *(*get_corlib)(void) = mono("mono_get_corlib");
+	void *(*class_from_name)(void *, const char *, const char *) = mono("mono_class_from_name");
+	void *(*method_from_name)(void *, const char *, int) = mono("mono_class_get_method_from_name");
+	void *(*string_new)(void *, const char *) = mono("mono_string_new");
+	void *(*int32_class)(void) = mono("mono_get_int32_class");
+	void *(*value_box)(void *, void *, void *) = mono("mono_value_box");
+	void *(*runtime_invoke)(void *, void *, void **, void **) = mono("mono_runtime_invoke");
+	int32_t mode = info->sstType <= 1 ? 0 : info->sstType - 1;
+	void *domain, *args[3], *exception = NULL;
 	say("SndSetSound event=%d type=%d suppressUI=%d", event, info->sstType, suppressUI);
-	sound_type = info->sstType;
-	return 0;
+	if (event != 0)
+		return 0;
+	domain = domain_get();
+	args[0] = string_new(domain, "HKEY_CURRENT_USER\\ControlPanel\\Notifications\\ShellOverrides");
+	args[1] = string_new(domain, "Mode");
+	args[2] = value_box(domain, int32_class(), &mode);
+	runtime_invoke(method_from_name(class_from_name(get_corlib(), "Microsoft.Win32", "Registry"), "SetValue", 3), NULL, args, &exception);
+	return exception == NULL ? 0 : 1;
 }
 
-uint32_t SndGetSound(int32_t event, SNDFILEINFO *info)
+/* Registry notifications (aygshell): a thread watches the value in the file where Mono keeps its
+ * key (a changed key is written there within a few seconds) and calls the callback, with the
+ * value's text, each time it changes, until the notification is closed. */
+#define MAX_WATCHES 64
+#define HKEY_CURRENT_USER 0x80000001u
+#define HKEY_LOCAL_MACHINE 0x80000002u
+
+typedef void (*REGISTRYNOTIFYCALLBACK)(intptr_t notify, uint32_t data, const char *value, uint32_t size);
+static struct watch {
+	intptr_t handle;
+	char file[1024], value[256], last[512];
+	REGISTRYNOTIFYCALLBACK callback;
+	uint32_t data;
+	int open;
+} watches[MAX_WATCHES];
+
+/* The value's entry in the key's values.xml (its type and text), empty when there is none. */
+static void read_value(const struct watch *w, char *out, size_t size)
 {
-	say("SndGetSound event=%d -> type=%d", event, sound_type);
-	info->sstType = sound_type;
-	return 0;
+	char text[16384], name[300];
+	const char *start, *end;
+	size_t n;
+	FILE *f = fopen(w->file, "r");
+	out[0] = 0;
+	if (f == NULL)
+		return;
+	n = fread(text, 1, sizeof text - 1, f);
+	fclose(f);
+	text[n] = 0;
+	snprintf(name, sizeof name, "name=\"%s\"", w->value);
+	if ((start = strstr(text, name)) == NULL)
+		return;
+	end = strstr(start, "</value>");
+	n = end == NULL ? strlen(start) : (size_t)(end - start);
+	if (n >= size)
+		n = size - 1;
+	memcpy(out, start, n);
+	out[n] = 0;
 }
 
-/* Registry notifications (aygshell): the request is kept; no native notification comes here. */
+static void *watch_value(void *arg)
+{
+	struct watch *w = arg;
+	char now[512];
+	const char *text;
+	for (;;) {
+		usleep(200 * 1000);
+		read_value(w, now, sizeof now);
+		pthread_mutex_lock(&lock);
+		if (!w->open) {
+			w->handle = 0;
+			pthread_mutex_unlock(&lock);
+			return NULL;
+		}
+		pthread_mutex_unlock(&lock);
+		if (strcmp(now, w->last) == 0)
+			continue;
+		strcpy(w->last, now);
+		text = strrchr(now, '>') ? strrchr(now, '>') + 1 : "";
+		say("RegistryNotifyCallback handle=%ld value=%s changed to %s", (long)w->handle, w->value, text);
+		w->callback(w->handle, w->data, text, (uint32_t)strlen(text));
+	}
+}
+
 int32_t RegistryNotifyCallback(intptr_t root, const char *key, const char *value, void *callback,
 			       uint32_t data, void *condition, intptr_t *notify)
 {
-	static intptr_t next = 0x3000;
-	*notify = __sync_add_and_fetch(&next, 1);
+	const char *home = getenv("HOME"), *machine = getenv("MONO_REGISTRY_PATH");
+	struct watch *w = NULL;
+	pthread_t thread;
+	const char *c;
+	size_t n;
+	int i;
+	if ((uint32_t)root != HKEY_CURRENT_USER && (uint32_t)root != HKEY_LOCAL_MACHINE)
+		return 1;
+	pthread_mutex_lock(&lock);
+	for (i = 0; i < MAX_WATCHES && w == NULL; i++)
+		if (watches[i].handle == 0)
+			w = &watches[i];
+	if (w != NULL)
+		w->handle = 0x3000 + i;
+	pthread_mutex_unlock(&lock);
+	if (w == NULL)
+		return 1;
+	/* Mono names a key's folder in lower case. */
+	if ((uint32_t)root == HKEY_CURRENT_USER)
+		n = snprintf(w->file, sizeof w->file, "%s/.mono/registry/CurrentUser/", home ? home : "");
+	else
+		n = snprintf(w->file, sizeof w->file, "%s/LocalMachine/", machine ? machine : "/etc/mono/registry");
+	for (c = key; *c && n + 12 < sizeof w->file; c++)
+		w->file[n++] = *c == '\\' ? '/' : (char)tolower((unsigned char)*c);
+	strcpy(w->file + n, "/values.xml");
+	snprintf(w->value, sizeof w->value, "%s", value);
+	w->callback = (REGISTRYNOTIFYCALLBACK)callback;
+	w->data = data;
+	w->open = 1;
+	read_value(w, w->last, sizeof w->last);
+	*notify = w->handle;
+	pthread_create(&thread, NULL, watch_value, w);
+	pthread_detach(thread);
 	say("RegistryNotifyCallback root=0x%lx key=%s value=%s -> %ld", (long)(uint32_t)root, key, value, (long)*notify);
 	return 0;
 }
 
 int32_t RegistryCloseNotification(intptr_t notify)
 {
+	int i;
 	say("RegistryCloseNotification handle=%ld", (long)notify);
+	pthread_mutex_lock(&lock);
+	for (i = 0; i < MAX_WATCHES; i++)
+		if (watches[i].handle == notify)
+			watches[i].open = 0;
+	pthread_mutex_unlock(&lock);
 	return 0;
 }
 

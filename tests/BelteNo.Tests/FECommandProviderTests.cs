@@ -385,23 +385,28 @@ namespace BelteNo.Tests
 		}
 
 		[Fact]
-		public void SoundProfileIsSetAndRead()
+		public void SoundProfileIsSetAndReadAndItsChangesReachTheMovie()
 		{
+			using (RegistryKey shell = Registry.CurrentUser.CreateSubKey(@"ControlPanel\Notifications\ShellOverrides"))
+			{
+				shell.SetValue("Mode", 0, RegistryValueKind.DWord);
+				shell.Flush();
+			}
 			using (TestApp app = new TestApp())
 			{
 				app.Start();
-				long mark = NativeLog.Mark();
 				app.Line("SET_SOUND_PROFILE vibrate");
+				app.Line("GET_SOUND_PROFILE p1");
+				Assert.True(Eventually(() => app.Events.Contains("SoundProfileChanged\t1")));
 				app.Line("SET_SOUND_PROFILE None");
-				Assert.Contains("SndSetSound event=0 type=2 suppressUI=1", NativeLog.Since(mark));
-				Assert.Contains("SndSetSound event=0 type=3 suppressUI=1", NativeLog.Since(mark));
+				app.Line("GET_SOUND_PROFILE p2");
+				Assert.True(Eventually(() => app.Events.Contains("SoundProfileChanged\t2")));
+				Assert.Equal(new[] { "SoundProfileChanged\t1", "SoundProfileChanged\t2" }, app.Events);
+				Assert.Equal("TCallFrame _level0/ 3", app.Lines[Array.IndexOf(app.Lines, "SetVariable _level0.LastEvent=SoundProfileChanged\t2") + 1]);
+				app.Line("SET_SOUND_PROFILE File");
+				app.Line("GET_SOUND_PROFILE p0");
+				Assert.Equal(new[] { "Vibrate", "None", "On" }, new[] { app.Var("p1"), app.Var("p2"), app.Var("p0") });
 				Assert.NotNull(Dialogs.Message(() => app.Line("SET_SOUND_PROFILE Loud")));
-				foreach (int mode in new[] { 0, 1, 2 })
-				{
-					Registry.SetValue(@"HKEY_CURRENT_USER\ControlPanel\Notifications\ShellOverrides", "Mode", mode, RegistryValueKind.DWord);
-					app.Line("GET_SOUND_PROFILE profile" + mode);
-				}
-				Assert.Equal(new[] { "On", "Vibrate", "None" }, new[] { app.Var("profile0"), app.Var("profile1"), app.Var("profile2") });
 			}
 		}
 
