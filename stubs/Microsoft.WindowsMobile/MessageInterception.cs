@@ -12,23 +12,17 @@ namespace Microsoft.WindowsMobile.PocketOutlook.MessageInterception
 {
 	public enum InterceptionAction
 	{
-		Notify,
-		NotifyAndDelete
+		Notify
 	}
 
 	public enum MessageProperty
 	{
-		Body,
-		MessageClass,
-		Sender
+		MessageClass
 	}
 
 	public enum MessagePropertyComparisonType
 	{
-		Contains,
-		EndsWith,
-		Equal,
-		StartsWith
+		Contains
 	}
 
 	public class MessageCondition
@@ -38,18 +32,13 @@ namespace Microsoft.WindowsMobile.PocketOutlook.MessageInterception
 		public string ComparisonValue { get; set; }
 		public bool CaseSensitive { get; set; }
 
+		/// <summary>
+		/// Whether the message's class contains the value.
+		/// </summary>
 		internal bool Matches(Message message)
 		{
-			string value = Property == MessageProperty.Body ? message.BodyText : Property == MessageProperty.Sender ? message.SenderName : message.MessageClass;
-			string wanted = ComparisonValue ?? "";
 			StringComparison comparison = CaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
-			switch (ComparisonType)
-			{
-				case MessagePropertyComparisonType.Contains: return value.IndexOf(wanted, comparison) >= 0;
-				case MessagePropertyComparisonType.EndsWith: return value.EndsWith(wanted, comparison);
-				case MessagePropertyComparisonType.StartsWith: return value.StartsWith(wanted, comparison);
-				default: return string.Equals(value, wanted, comparison);
-			}
+			return message.MessageClass.IndexOf(ComparisonValue ?? "", comparison) >= 0;
 		}
 	}
 

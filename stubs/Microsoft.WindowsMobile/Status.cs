@@ -43,10 +43,6 @@ namespace Microsoft.WindowsMobile.Status
 
 		public event ChangeEventHandler Changed;
 
-		public RegistryState(string key, string valueName) : this(key, valueName, false)
-		{
-		}
-
 		public RegistryState(string key, string valueName, bool useFormThread)
 		{
 			this.key = key;

@@ -327,12 +327,6 @@ BOOL GetExitCodeProcess(intptr_t h, int32_t *code)
 	return 1;
 }
 
-int32_t GetLastError(void)
-{
-	say("GetLastError -> 0");
-	return 0;
-}
-
 intptr_t GetDesktopWindow(void)
 {
 	say("GetDesktopWindow -> 1");
@@ -814,10 +808,4 @@ intptr_t FindWindow(const char *className, const char *windowName)
 {
 	say("FindWindow class=%s window=%s -> 0", className ? className : "(null)", windowName ? windowName : "(null)");
 	return 0;
-}
-
-BOOL SetForegroundWindow(intptr_t hwnd)
-{
-	say("SetForegroundWindow hwnd=%ld", (long)hwnd);
-	return hwnd != 0;
 }

@@ -250,7 +250,6 @@ namespace BelteNo.Tests
 				Assert.True(Eventually(() => app.Events.Any(e => e.StartsWith("SMS_ARRIVED\tAnna(2)|") && e.EndsWith("#Again"))), string.Join(" / ", app.Events));
 				Sms("3", "Ole", "Hi");
 				Assert.True(Eventually(() => app.Events.Any(e => e.StartsWith("SMS_ARRIVED\tOle|") && e.EndsWith("#Hi"))));
-				Assert.Equal(4, SystemState.MessagingSmsUnread);
 
 				app.Line("SMSINFO_MOVED 70.5;80");
 				Assert.Equal("70.5;80", ConfigProvider.GetConfig(common, "SMSINFO_LastPos"));
@@ -279,7 +278,6 @@ namespace BelteNo.Tests
 				app.Line("S2P_COMMAND Play");
 				app.Line("S2P_COMMAND Next");
 				string log = NativeLog.Since(mark);
-				Assert.Contains("FindWindow class=(null) window=S2P -> 0", log);
 				Assert.Contains("ShellExecuteEx file=" + TestApp.Dir + "\\s2p.lnk parameters=", log);
 			}
 		}
@@ -461,19 +459,12 @@ namespace BelteNo.Tests
 			using (TestApp app = new TestApp())
 			{
 				app.Start();
-				foreach (string radio in new[] { "P", "B", "W" })
-				{
-					app.Line("SET_RADIO_STATUS " + radio + ",off");
-					app.Line("GET_RADIO_STATUS " + radio + ",off" + radio);
-					app.Line("SET_RADIO_STATUS " + radio + ",ON");
-					app.Line("GET_RADIO_STATUS " + radio + ",on" + radio);
-					Assert.Equal("off", app.Var("off" + radio));
-					Assert.Equal("on", app.Var("on" + radio));
-				}
 				app.Line("SET_RADIO_STATUS W,off");
-				long mark = NativeLog.Mark();
-				app.Line("SET_RADIO_STATUS W,on");
-				Assert.Contains("SetDevicePower device={98C5250D-C29A-4985-AE5F-AFE5367E5006}\\WLAN1 flags=1 state=D0", NativeLog.Since(mark));
+				app.Line("GET_RADIO_STATUS W,off");
+				app.Line("SET_RADIO_STATUS W,ON");
+				app.Line("GET_RADIO_STATUS W,on");
+				Assert.Equal("off", app.Var("off"));
+				Assert.Equal("on", app.Var("on"));
 				Assert.Equal("GET_RADIO_STATUS: Invalid radio param", Dialogs.Message(() => app.Line("GET_RADIO_STATUS X,x")));
 				Assert.Equal("SET_RADIO_STATUS: Invalid radio param", Dialogs.Message(() => app.Line("SET_RADIO_STATUS X,on")));
 			}

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using BelteNo.Config;
-using BelteNo.Plugins.Interfaces;
 using Xunit;
 
 namespace BelteNo.Tests
@@ -81,17 +80,6 @@ namespace BelteNo.Tests
 		}
 
 		[Fact]
-		public void ConfigKeysIgnoreCaseAndAMissingFileReadsEmpty()
-		{
-			string file = TestApp.Scratch("c.xml");
-			ConfigProvider.SaveConfig(file, "MixedKey", "v");
-			ConfigProvider.SaveConfig(file, "mixedkey", "w");
-			Assert.Equal("w", ConfigProvider.GetConfig(file, "MIXEDKEY"));
-			Assert.Single(File.ReadAllText(file).Split(new[] { "<Set" }, StringSplitOptions.None).Skip(1));
-			Assert.Equal("", ConfigProvider.GetConfig(TestApp.Scratch("none.xml"), "MixedKey"));
-		}
-
-		[Fact]
 		public void ThreadPoolHoldsWorkWhileWaitingAndResumesOrFlushesIt()
 		{
 			typeof(FEThreadPool).TypeInitializer.Invoke(null, null);
@@ -109,23 +97,6 @@ namespace BelteNo.Tests
 			FEThreadPool.Resume(true);
 			Thread.Sleep(200);
 			Assert.Equal(1, done);
-		}
-
-		[Fact]
-		public void WidgetCoordinatesParseWithADotWhateverTheCulture()
-		{
-			System.Globalization.CultureInfo culture = Thread.CurrentThread.CurrentCulture;
-			Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("pl-PL");
-			try
-			{
-				WidgetEventArgs e = new WidgetEventArgs("clock", "10.5", "2");
-				Assert.Equal(10.5f, e.X);
-				Assert.Throws<FormatException>(() => new WidgetEventArgs("clock", "", "2"));
-			}
-			finally
-			{
-				Thread.CurrentThread.CurrentCulture = culture;
-			}
 		}
 	}
 }

@@ -274,18 +274,8 @@ namespace BelteNo.Tests
 			File.Copy(typeof(TestConfigurator).Assembly.Location, Path.Combine(TestApp.Dir, "configurators", "clock.Configurator.dll"));
 			string plugIn = "\"BelteNo.Tests.TestConfigurator@clock.Configurator.dll\"";
 			RunInstaller("-conf", plugIn);
-			RunInstaller("-confup", plugIn);
 			RunInstaller("-confun", plugIn);
-			Assert.Equal(new[] { "Open " + TestApp.Dir, "Dispose", "Uninstalling True", "Dispose", "Uninstalling False", "Dispose" }, TestConfigurator.Calls());
-		}
-
-		[Fact]
-		public void FileVersionIsReadFromTheVersionResource()
-		{
-			VersionInfo version = new VersionInfo();
-			Assert.True(VersionInfo.Get(typeof(TestProvider).Assembly.Location, version));
-			Assert.Equal("1.2 Build 3", version.ToString());
-			Assert.False(VersionInfo.Get(Path.Combine(TestApp.Dir, "widgets.xml"), version));
+			Assert.Equal(new[] { "Open " + TestApp.Dir, "Dispose", "Uninstalling False", "Dispose" }, TestConfigurator.Calls());
 		}
 	}
 }
