@@ -73,9 +73,9 @@ namespace BelteNo.Tests
 			Registry.SetValue(SystemState.StateKey, "MessagingSmsUnread", 0, RegistryValueKind.DWord);
 		}
 
-		private static bool Eventually(Func<bool> condition)
+		private static bool Eventually(Func<bool> condition, int tries = 40)
 		{
-			for (int i = 0; i < 40 && !condition(); i++)
+			for (int i = 0; i < tries && !condition(); i++)
 			{
 				Thread.Sleep(100);
 				Application.DoEvents();
@@ -393,12 +393,13 @@ namespace BelteNo.Tests
 			using (TestApp app = new TestApp())
 			{
 				app.Start();
+				// Mono writes the changed key to its file three seconds later, and the change comes from there.
 				app.Line("SET_SOUND_PROFILE vibrate");
 				app.Line("GET_SOUND_PROFILE p1");
-				Assert.True(Eventually(() => app.Events.Contains("SoundProfileChanged\t1")));
+				Assert.True(Eventually(() => app.Events.Contains("SoundProfileChanged\t1"), 80));
 				app.Line("SET_SOUND_PROFILE None");
 				app.Line("GET_SOUND_PROFILE p2");
-				Assert.True(Eventually(() => app.Events.Contains("SoundProfileChanged\t2")));
+				Assert.True(Eventually(() => app.Events.Contains("SoundProfileChanged\t2"), 80));
 				Assert.Equal(new[] { "SoundProfileChanged\t1", "SoundProfileChanged\t2" }, app.Events);
 				Assert.Equal("TCallFrame _level0/ 3", app.Lines[Array.IndexOf(app.Lines, "SetVariable _level0.LastEvent=SoundProfileChanged\t2") + 1]);
 				app.Line("SET_SOUND_PROFILE File");
