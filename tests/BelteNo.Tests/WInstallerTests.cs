@@ -260,11 +260,30 @@ namespace BelteNo.Tests
 			Assert.Empty(Directory.GetFiles(Path.Combine(TestApp.Dir, "widgets")));
 			Assert.Empty(Directory.GetFiles(Path.Combine(TestApp.Dir, "icons")));
 			Assert.Empty(Directory.GetFiles(Path.Combine(TestApp.Dir, "installed")));
-			Assert.Empty(Directory.GetFiles(Path.Combine(TestApp.Dir, "configurators"), "*.dll"));
+			Assert.Empty(Directory.GetFiles(Path.Combine(TestApp.Dir, "configurators"), "*.Configurator.dll"));
 			Assert.Equal(new[] { "keep.txt" }, Directory.GetFileSystemEntries(Path.Combine(TestApp.Dir, "custom")).Select(Path.GetFileName));
 
 			List<string> messages = RunInstaller("-uninstall", "weather");
 			Assert.Equal(new[] { "Could not find " + TestApp.Dir + "\\installed\\weather.xml" }, messages);
+		}
+
+		[Fact]
+		public void ASimpleConfiguratorWidgetUpgradesAndUninstalls()
+		{
+			File.WriteAllText(Path.Combine(TestApp.Dir, "custom", "one.txt"), "");
+			string simple = "<SimpleConfigurator>City</SimpleConfigurator><Uninstall><Remove Path=\"custom\" FileName=\"one.txt\"/></Uninstall>";
+			Assert.True(InstallWidget(Package("v1", "widget_def.xml", string.Format(Weather, "", "1", simple), "weather.png", "weather.swf")), WidgetInstaller.LastError);
+			Dialogs.Answer(() => Assert.True(InstallWidget(Package("v2", "widget_def.xml", string.Format(Weather, "", "2", simple), "weather.png", "weather.swf")), WidgetInstaller.LastError),
+				dialog => Dialogs.Press(dialog, "Yes"));
+			Assert.Equal("2", WidgetEntry("weather").GetAttribute("Version"));
+
+			Assert.Equal(new[] { "Widget Uninstalled" }, RunInstaller("-uninstall", "weather"));
+			Assert.Null(WidgetEntry("weather"));
+			Assert.Empty(Directory.GetFiles(Path.Combine(TestApp.Dir, "installed")));
+			Assert.Empty(Directory.GetFiles(Path.Combine(TestApp.Dir, "custom")));
+			XmlDocument config = new XmlDocument();
+			config.Load(Path.Combine(TestApp.Dir, "configurators", "simple_config.xml"));
+			Assert.Empty(config.SelectNodes("/Configs/Widget"));
 		}
 
 		[Fact]
