@@ -411,6 +411,7 @@ namespace FECommandProvider
 						{
 							System.IO.StreamReader sr = System.IO.File.OpenText(args[0]);
 							string str = sr.ReadToEnd();
+							sr.Close();
 							string[] lops = str.Split('#');
 
 							if (lops[1][0] == '\"')
@@ -430,8 +431,6 @@ namespace FECommandProvider
 							{
 								args[0] = lops[1];
 							}
-
-							sr.Close();
 
 							if (!args[0].EndsWith(".exe") && (outindex == 0))
 							{
@@ -743,6 +742,7 @@ namespace FECommandProvider
 						lock(_Container.SynchRoot)
 							_Container.FlashHost.SetVariable(arguments, "");
 					}
+					ccd.Dispose();
 					break;
 
 				case "CALL":

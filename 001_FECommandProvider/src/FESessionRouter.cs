@@ -115,7 +115,7 @@ namespace FECommandProvider {
 
                         case OutlookFolder.Contacts:
                             _session.Contacts.Items.ListChanged += ContactHandler;
-                            _folderMonitor.TaskListChanged += ContactHandler;
+                            _folderMonitor.ContactListChanged += ContactHandler;
                             break;
                     }
                 }
@@ -143,7 +143,7 @@ namespace FECommandProvider {
 
                         case OutlookFolder.Contacts:
                             _session.Contacts.Items.ListChanged -= ContactHandler;
-                            _folderMonitor.TaskListChanged -= ContactHandler;
+                            _folderMonitor.ContactListChanged -= ContactHandler;
                             break;
                     }
                 }
@@ -206,7 +206,10 @@ namespace FECommandProvider {
             TaskCollection c = _session.Tasks.Items.Restrict(r);
 
             // No matches yields a single "|", not an empty string.
-            if (c.Count == 0) return "|";
+            if (c.Count == 0) {
+                c.Dispose();
+                return "|";
+            }
 
             // Sort the collection appropriately
             if (SortByStart) c.Sort("StartDate", false);
@@ -253,9 +256,10 @@ namespace FECommandProvider {
         #region IDisposable Members
 
         /// <summary>
-        /// Frees the session and its folder monitor.
+        /// Frees the session, its folder monitor and the appointment timer.
         /// </summary>
         public void Dispose() {
+            tmr.Dispose();
             if (_session != null) _session.Dispose();
             if (_folderMonitor != null) _folderMonitor.Dispose();
         }

@@ -132,7 +132,10 @@ namespace FECommandProvider {
 
                 IImage imgLoadInfo;
                 hr = _imgFactory.CreateImageFromFile(fileName, out imgLoadInfo);
-                if (hr != S_OK) return null;
+                if (hr != S_OK) {
+                    Marshal.ReleaseComObject(_imgFactory);
+                    return null;
+                }
                 if (imgLoadInfo == null) {
                     Marshal.ReleaseComObject(_imgFactory);
                     return null;

@@ -210,8 +210,9 @@ namespace FECommandProvider
 
         private void BtnSave_Click(object sender, EventArgs e)
         {
-            // Index 0 is the "- Select Country -" placeholder added before the file entries.
-            if (CboCountry.SelectedIndex == 0)
+            // Index 0 is the "- Select Country -" placeholder added before the file entries, and -1
+            // is no country.
+            if (CboCountry.SelectedIndex <= 0)
             {
                 MessageBox.Show("Select a Country");
                 return;
@@ -224,6 +225,11 @@ namespace FECommandProvider
                     return;
                 }
                 Region = TxtCity.Text + "," + ((BelteNo.ListItem)CboCountry.SelectedItem).ToString();
+            }
+            else if (CboCity.SelectedItem == null)
+            {
+                MessageBox.Show("City is invalid");
+                return;
             }
             else
                 Region = ((BelteNo.ListItem)CboCity.SelectedItem).ToString() + "," + ((BelteNo.ListItem)CboCountry.SelectedItem).ToString();

@@ -20,6 +20,9 @@ public class PowerNotifications
   [DllImport("coredll", EntryPoint="RequestPowerNotifications")] 
   extern static IntPtr RequestPowerNotifications(IntPtr hMsgQ, PowerEventType Flags);
 
+  [DllImport("coredll", EntryPoint="StopPowerNotifications")] 
+  extern static bool StopPowerNotifications(IntPtr h);
+
   [DllImport("coredll", EntryPoint="WaitForSingleObject")] 
   extern static int WaitForSingleObject(IntPtr hHandle, int dwMilliseconds);
 
@@ -29,6 +32,7 @@ public class PowerNotifications
   System.Threading.Thread m_th;
 
   IntPtr hQueue;  // Message Queue
+  IntPtr hNotifications;
 
   public event EventHandler PowerOn;
 
@@ -45,7 +49,7 @@ public class PowerNotifications
     // first message arrives.
     m_th.Start() ;
 
-    RequestPowerNotifications(hQueue, PowerEventType.PBT_TRANSITION |PowerEventType.PBT_RESUME );
+    hNotifications = RequestPowerNotifications(hQueue, PowerEventType.PBT_TRANSITION |PowerEventType.PBT_RESUME );
   }
 
   public void Dispose()
@@ -53,6 +57,12 @@ public class PowerNotifications
 
     try 
     {
+      if (hNotifications != IntPtr.Zero) 
+      {
+        StopPowerNotifications(hNotifications);
+        hNotifications = IntPtr.Zero;
+      }
+
       if (m_th != null) 
       {
         m_th.Abort();

@@ -129,18 +129,17 @@ namespace BelteNoToday
         {
             Dictionary<string, PInfo> providers = null;
             Dictionary<string, WInfo> widgets = null;
-            string[] files;
+            string[] files = null;
             ZipFile zfile;
             int fileCount = 0;
             string appPath = ConfigProvider.AppPath;
 
+            // If either list cannot be read, nothing is imported; the home screen still starts.
             providers = WidgetInstaller.GetProviders();
-            if (providers == null) return;
-
-            widgets = WidgetInstaller.GetWidgets();
-            if (widgets == null) return;
-
-            files = System.IO.Directory.GetFiles(appPath + "\\install", "*.zip");
+            if (providers != null)
+                widgets = WidgetInstaller.GetWidgets();
+            if (widgets != null)
+                files = System.IO.Directory.GetFiles(appPath + "\\install", "*.zip");
 
             if (!System.IO.Directory.Exists(appPath + "\\install"))
                 System.IO.Directory.CreateDirectory(appPath + "\\install");

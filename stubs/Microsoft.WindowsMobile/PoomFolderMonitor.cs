@@ -1,5 +1,5 @@
 // Stand-in for PoomExtensions' PoomFolderMonitor: the PIM store's folder notifications for
-// appointments and tasks, the changes that other programs make, which the store sends to a native
+// contacts, appointments and tasks, the changes that other programs make, which the store sends to a native
 // window. No native window, and so none of these notifications, exists here: it raises none, and
 // the store stand-in's item lists report the changes.
 using System;
@@ -12,6 +12,7 @@ namespace PoomExtensions
 	{
 		public event ListChangedEventHandler AppointmentListChanged;
 		public event ListChangedEventHandler TaskListChanged;
+		public event ListChangedEventHandler ContactListChanged;
 
 		public PoomFolderMonitor(OutlookSession session)
 		{
@@ -21,6 +22,7 @@ namespace PoomExtensions
 		{
 			AppointmentListChanged = null;
 			TaskListChanged = null;
+			ContactListChanged = null;
 		}
 	}
 }

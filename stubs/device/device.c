@@ -98,6 +98,12 @@ intptr_t RequestPowerNotifications(intptr_t queue, int32_t flags)
 	return queue + 0x100;
 }
 
+BOOL StopPowerNotifications(intptr_t h)
+{
+	say("StopPowerNotifications handle=%ld", (long)h);
+	return 1;
+}
+
 BOOL ReadMsgQueue(intptr_t queue, uint8_t *buffer, int32_t size, int32_t *read, int32_t timeout, int32_t *flags)
 {
 	say("ReadMsgQueue queue=%ld size=%d timeout=%d", (long)queue, size, timeout);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -76,6 +77,21 @@ namespace BelteNo.Tests
 			{
 				app.Start();
 				Assert.Equal(";0;clockW;30;40", app.Var("_level0.WidgetsLayout"));
+				// A provider's drop is kept with a '.' whatever the culture.
+				CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+				Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+				try
+				{
+					app.Control.FSCommandsContainer.DropWidget("clock", 10.5f, 20.25f);
+				}
+				finally
+				{
+					Thread.CurrentThread.CurrentCulture = culture;
+				}
+				float x, y;
+				Assert.True(app.Control.FSCommandsContainer.CurrentCoords("clock", out x, out y));
+				Assert.Equal(10.5f, x);
+				Assert.Equal("clock;10.5;20.25;-1", app.Var("_level0.LoadingWidget"));
 			}
 		}
 
@@ -188,6 +204,14 @@ namespace BelteNo.Tests
 				Assert.DoesNotContain("state=0", NativeLog.Since(mark));
 				Thread.Sleep(1600);
 				Assert.Contains("NLedSetDevice id=2 led=1 state=0", NativeLog.Since(mark));
+				// A start with no timeout runs until Stop, though a timed one was running.
+				Vibrator vibrator = new Vibrator();
+				vibrator.Start(300);
+				vibrator.Start();
+				mark = NativeLog.Mark();
+				Thread.Sleep(600);
+				Assert.DoesNotContain("state=0", NativeLog.Since(mark));
+				vibrator.Dispose();
 			}
 		}
 

@@ -367,6 +367,22 @@ namespace BelteNo.Tests
 
 				Dialogs.Answer(() => app.Line("SET_REGION region"), Region("Denmark", dialog => Dialogs.Press(dialog, "Cancel")));
 				Assert.Equal("Mo+i+Rana,Norway", ConfigProvider.GetConfig(location, "loc"));
+				// A country whose cities could not be read has no city to keep. The steps run after the
+				// timer's tick, so that the messages they open are answered too.
+				List<string> shown = Dialogs.Answer(() => app.Line("SET_REGION region"), Region("Norway", dialog => dialog.BeginInvoke(new Action(() =>
+				{
+					ComboBox countries = dialog.Controls.OfType<ComboBox>().Single(c => c.Name == "CboCountry");
+					countries.SelectedIndex = countries.Items.Cast<ListItem>().ToList().FindIndex(i => i.Text == "Sweden");
+					try
+					{
+						Dialogs.Press(dialog, "OK");
+					}
+					finally
+					{
+						Dialogs.Press(dialog, "Cancel");
+					}
+				}))));
+				Assert.Contains("City is invalid", shown);
 				Assert.Null(Dialogs.Message(() => app.Line("GET_REGION kept")));
 				Assert.Equal("Mo+i+Rana,Norway", app.Var("kept"));
 

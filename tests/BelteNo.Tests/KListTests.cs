@@ -81,6 +81,12 @@ namespace BelteNo.Tests
 			Assert.Same(check, list.SelectedItem);
 			Assert.Equal("8", txt.TextValue);
 			Assert.False(box.Visible);
+
+			// Disposing one item leaves the shared pictures and text box to the others and to new ones.
+			new CheckedKListItem(list, null, null).Dispose();
+			new TxtKListItem(list, null, null).Dispose();
+			list.AddItem("More", "more", new TxtKListItem(list, null, null));
+			Assert.Equal(Color.White.ToArgb(), PixelOfRow(2).ToArgb());
 		}
 
 		[Fact]

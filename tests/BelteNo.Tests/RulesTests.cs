@@ -97,6 +97,10 @@ namespace BelteNo.Tests
 			FEThreadPool.Resume(true);
 			Thread.Sleep(200);
 			Assert.Equal(1, done);
+			// An item handed to the pool and not yet started is waited for too.
+			FEThreadPool.QueueUserWorkItem(o => { Thread.Sleep(300); Interlocked.Increment(ref done); }, null);
+			FEThreadPool.WaitForAll(true);
+			Assert.Equal(2, done);
 		}
 	}
 }

@@ -43,12 +43,19 @@ namespace BelteNo.Tests
 			Console.SetOut(new StringWriter());
 			Console.SetError(error);
 			Exception failed = null;
+			DateTime deadline = DateTime.Now.AddSeconds(30);
 			Timer timer = new Timer();
 			timer.Interval = 50;
 			timer.Tick += delegate
 			{
 				Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "BelteNoTodayForm");
 				BelteNoControl control = form == null ? null : (BelteNoControl)form.GetType().GetField("FEWControl").GetValue(form);
+				if (control == null && form != null && DateTime.Now > deadline)
+				{
+					timer.Stop();
+					failed = new TimeoutException("The home screen never showed.");
+					form.Close();
+				}
 				if (control == null)
 					return;
 				timer.Stop();
@@ -135,6 +142,13 @@ namespace BelteNo.Tests
 			Assert.True(messages.Count == 2, string.Join(" / ", messages));
 			Assert.Contains(messages, m => m.StartsWith("Error: Could not find widget_def.xml on ") && m.EndsWith("empty.zip"));
 			Assert.Contains(messages, m => m.StartsWith("Error reading ") && m.EndsWith("evil.zip"));
+
+			// With the providers' list unreadable, nothing is imported, and the home screen still shows.
+			Zip("later.zip", "readme.txt", "later");
+			File.WriteAllText(Path.Combine(TestApp.Dir, "cmd_providers.xml"), "<Providers><Provider");
+			messages = RunToday((form, flash) => { });
+			Assert.Contains("Error reading cmd_providers.xml", messages);
+			Assert.True(File.Exists(Path.Combine(TestApp.Dir, "install", "later.zip")));
 		}
 	}
 }

@@ -182,6 +182,13 @@ namespace BelteNo.Tests
 			Assert.True(InstallWidget(Package("e", "widget_def.xml", string.Format(Weather, "", "2", ""), "weather.png", "weather.swf")), WidgetInstaller.LastError);
 			Assert.False(InstallWidget(Package("f", "widget_def.xml", string.Format(Weather, "", "1", ""), "weather.png", "weather.swf")));
 			Assert.Equal("There is another widget with the same ID and higher version already installed.", WidgetInstaller.LastError);
+			Assert.False(InstallWidget(Package("g", "widget_def.xml", "<WidgetDefinition><Widget FriendlyName=\"G\" Icon=\"g.png\" Widget=\"g.swf\"/></WidgetDefinition>", "g.png", "g.swf")));
+			Assert.Equal("Invalid UniqueID on Manifest", WidgetInstaller.LastError);
+			Package("h", "provider_def.xml", "<ProviderDefinition><Provider ProviderType=\"Other.Provider\"/></ProviderDefinition>");
+			Assert.False(InstallWidget(Package("h", "widget_def.xml", string.Format(Weather, "", "1",
+				"<Requires ProviderType=\"Other.Provider\" Version=\"1.0.0\" InstallXml=\"provider_def.xml\"/>").Replace("weather", "news"), "news.png", "news.swf")));
+			Assert.Equal("Missing InstallAssembly attribute.", WidgetInstaller.LastError);
+			Assert.Null(WidgetEntry("news"));
 		}
 
 		[Fact]
@@ -230,7 +237,7 @@ namespace BelteNo.Tests
 			Assert.True(InstallWidget(Package("weather", "widget_def.xml", string.Format(Weather, "", "1",
 				"<Requires ProviderType=\"BelteNo.Tests.TestProvider\" Version=\"1.2.0\" InstallXml=\"provider_def.xml\"/>"), "weather.png", "weather.swf")), WidgetInstaller.LastError);
 			Assert.True(InstallWidget(Package("news", "widget_def.xml", string.Format(Weather, "", "1",
-				"<Requires ProviderType=\"BelteNo.Tests.TestProvider\" Version=\"1.2.3\"/>").Replace("weather", "news"), "news.png", "news.swf")), WidgetInstaller.LastError);
+				"<Requires ProviderType=\"BelteNo.Tests.TestProvider\" Version=\"1.2\"/>").Replace("weather", "news"), "news.png", "news.swf")), WidgetInstaller.LastError);
 			XmlDocument config = new XmlDocument();
 			config.Load(Path.Combine(TestApp.Dir, "cmd_providers.xml"));
 			Assert.Equal(new[] { "1.2.3" }, config.SelectNodes("/Providers/Provider[@Type='BelteNo.Tests.TestProvider']").Cast<XmlElement>().Select(e => e.GetAttribute("Version")));
@@ -265,6 +272,20 @@ namespace BelteNo.Tests
 
 			List<string> messages = RunInstaller("-uninstall", "weather");
 			Assert.Equal(new[] { "Could not find " + TestApp.Dir + "\\installed\\weather.xml" }, messages);
+
+			// Neither a file above the app folder nor the app folder itself goes.
+			string app = TestApp.Scratch("app");
+			foreach (string folder in new[] { "icons", "widgets", "installed" })
+				Directory.CreateDirectory(Path.Combine(app, folder));
+			foreach (string file in new[] { "widgets.xml", "cmd_providers.xml" })
+				File.Copy(Path.Combine(TestApp.Dir, file), Path.Combine(app, file));
+			File.WriteAllText(TestApp.Scratch("outside.txt"), "");
+			ConfigProvider.AppPath = app;
+			Assert.True(InstallWidget(Package("x", "widget_def.xml", string.Format(Weather, "", "1",
+				"<Uninstall><Remove Path=\"custom\" FileName=\"..\\..\\outside.txt\"/><Remove Path=\"\"/><Remove Path=\"\\\"/></Uninstall>"), "weather.png", "weather.swf")), WidgetInstaller.LastError);
+			Assert.Equal(new[] { "Widget Uninstalled" }, RunInstaller("-uninstall", "weather"));
+			Assert.True(File.Exists(TestApp.Scratch("outside.txt")));
+			Assert.True(File.Exists(Path.Combine(app, "widgets.xml")));
 		}
 
 		[Fact]

@@ -92,7 +92,7 @@ namespace BelteNo {
 				path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName);
 			}
 			else {
-				path = Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\BelteNo", "AppPath", "").ToString();
+				path = (Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\BelteNo", "AppPath", "") ?? "").ToString();
 				if (path == "") {
 					path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName);
 					MessageBox.Show("Could not find registry setting HKEY_LOCAL_MACHINE\\Software\\BelteNo the application will not run ok as a Today Plugin");
@@ -103,7 +103,7 @@ namespace BelteNo {
 			Vibrator = new Vibrator();
 
 			string curlayout = MainConfigProvider.GetConfig("CurrentLayout");
-			if (curlayout != "" && File.Exists(path + "\\layouts\\" + Layouts[0].Name + ".xml") && File.Exists(path + "\\layouts\\" + Layouts[1].Name + ".xml")) {
+			if (curlayout != "" && File.Exists(path + "\\layouts\\" + curlayout + "0.xml") && File.Exists(path + "\\layouts\\" + curlayout + "1.xml")) {
 				Layouts[0].Name = curlayout + "0";
 				Layouts[1].Name = curlayout + "1";
 				Layouts[0].set = Layouts[1].set = curlayout.Substring(2, curlayout.Length - 3);
@@ -384,7 +384,7 @@ namespace BelteNo {
 				case "SAVE_CONFIG":
 					parray = new string[3];
 					parray[0] = pars.args.Substring(0, pars.args.IndexOf(","));
-					parray[1] = pars.args.Substring(parray[0].Length + 1, pars.args.IndexOf(",", parray[0].Length + 1) - (parray[0].Length + 1));
+					parray[1] = pars.args.Substring(parray[0].Length + 1).Split(',')[0];
 					if (parray[1].Length + parray[0].Length == pars.args.Length - 1) { //ostatni
 						parray[2] = "";
 					}

@@ -16,12 +16,13 @@ namespace BelteNo
         private static Bitmap OnBmp;
         private static Bitmap OffBmp;
         private static Pen BlackPen;
+        private static int Instances;
 
         /// <summary>
-        /// Runs once per type, so every item shares one pair of switch bitmaps and one pen instead
-        /// of loading the resources per item.
+        /// Loads them when no item holds them, so every item shares one pair of switch bitmaps and
+        /// one pen instead of loading the resources per item.
         /// </summary>
-        static CheckedKListItem()
+        private static void LoadShared()
         {
             if (OnBmp == null)
             {
@@ -52,6 +53,8 @@ namespace BelteNo
 
         public CheckedKListItem(KListControl parent, string text, object value)
         {
+            if (Instances++ == 0)
+                LoadShared();
             m_parent = parent;
             m_text = text;
             m_value = value;
@@ -63,22 +66,22 @@ namespace BelteNo
         #region IDisposable Members
 
         /// <summary>
-        /// The bitmaps and pen are static, so this releases them for every item at once; after that
-        /// Render draws no switch picture for any item.
+        /// The bitmaps and pen are shared, so only the last item disposed releases them.
         /// </summary>
         public virtual void Dispose()
         {
-            if (OnBmp != null)
+            m_stringFormat.Dispose();
+            if (--Instances == 0 && OnBmp != null)
             {
                 OnBmp.Dispose();
                 OnBmp = null;
             }
-            if (OffBmp != null)
+            if (Instances == 0 && OffBmp != null)
             {
                 OffBmp.Dispose();
                 OffBmp = null;
             }
-            if (BlackPen != null)
+            if (Instances == 0 && BlackPen != null)
             {
                 BlackPen.Dispose();
                 BlackPen = null;
@@ -151,16 +154,17 @@ namespace BelteNo
                 if (_Checked)
                 {
                     // The switch sits 5 pixels in from the right edge and is centred vertically;
-                    // for example, width 240, height 40 and a 60x20 bitmap at top 0 give x=175,
-                    // y=10.
-                    Rectangle cdrawRect = new Rectangle(bounds.Width - OnBmp.Width - 5, bounds.Top + (bounds.Height - OnBmp.Height) / 2, OnBmp.Width, OnBmp.Height);
+                    // for example, width 240, height 40 and a 60x20 bitmap at left 0 and top 0
+                    // give x=175, y=10.
+                    Rectangle cdrawRect = new Rectangle(bounds.Right - OnBmp.Width - 5, bounds.Top + (bounds.Height - OnBmp.Height) / 2, OnBmp.Width, OnBmp.Height);
                     g.DrawImage(OnBmp, cdrawRect, 0, 0, OnBmp.Width, OnBmp.Height, GraphicsUnit.Pixel, ia);
                 }
                 else
                 {
-                    Rectangle cdrawRect = new Rectangle(bounds.Width - OffBmp.Width - 5, bounds.Top + (bounds.Height - OffBmp.Height) / 2, OffBmp.Width, OffBmp.Height);
+                    Rectangle cdrawRect = new Rectangle(bounds.Right - OffBmp.Width - 5, bounds.Top + (bounds.Height - OffBmp.Height) / 2, OffBmp.Width, OffBmp.Height);
                     g.DrawImage(OffBmp, cdrawRect, 0, 0, OffBmp.Width, OffBmp.Height, GraphicsUnit.Pixel, ia);
                 }
+                ia.Dispose();
             }
 
             if (m_selected)
@@ -177,7 +181,7 @@ namespace BelteNo
             {
                 using (SolidBrush sb = new SolidBrush(m_parent.ForeColor))
                 {
-                    Rectangle rec = new Rectangle(bounds.X, bounds.Y, bounds.Width - (OffBmp.Width - 10), bounds.Height);
+                    Rectangle rec = new Rectangle(bounds.X, bounds.Y, bounds.Width - (OffBmp.Width + 10), bounds.Height);
 
                     // Insetting by one pixel on each side keeps the label off the selection frame.
                     rec.Offset(1, 1);

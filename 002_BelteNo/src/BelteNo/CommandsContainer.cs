@@ -4,6 +4,7 @@ using System.Xml;
 using System.Windows.Forms;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using BelteNo.Plugins.Interfaces;
 using AxShocFEWaveFlashObjects;
 using Microsoft.Win32;
@@ -51,10 +52,13 @@ namespace BelteNo
         {
             _Control = null;
             _FlashHost = null;
-            // This runs only over providers that registered commands. A provider with several
-            // commands appears once per command, so it is disposed that many times. Event-only
-            // providers are just dropped from the list.
+            // A provider with several commands appears once per command, so each is taken once,
+            // together with the event-only providers.
+            List<ICommandProvider> providers = new List<ICommandProvider>(EventProviders);
             foreach (ICommandProvider p in tbl.Values)
+                if (!providers.Contains(p))
+                    providers.Add(p);
+            foreach (ICommandProvider p in providers)
             {
                 p.Dispose();
                 p.Container = null;
@@ -206,17 +210,17 @@ namespace BelteNo
         {
             lock (SynchRoot)
             {                
-                FlashHost.SetVariable("_level0.LoadingWidget", uniqueID + ';' + x.ToString() + ';' + y.ToString() + ';' + frame.ToString());
+                FlashHost.SetVariable("_level0.LoadingWidget", uniqueID + ';' + x.ToString(CultureInfo.InvariantCulture) + ';' + y.ToString(CultureInfo.InvariantCulture) + ';' + frame.ToString());
                 FlashHost.TCallFrame("_level0/", 4);
 
                 // A widget already in the layout is reported as moved, and a new one as dropped.
-                if (_Control.CurrentLayout.Changed(uniqueID + "W", x.ToString(), y.ToString()))
+                if (_Control.CurrentLayout.Changed(uniqueID + "W", x.ToString(CultureInfo.InvariantCulture), y.ToString(CultureInfo.InvariantCulture)))
                 {
-                    RiseWidgetMoved(uniqueID, x.ToString(), y.ToString());
+                    RiseWidgetMoved(uniqueID, x.ToString(CultureInfo.InvariantCulture), y.ToString(CultureInfo.InvariantCulture));
                 }
                 else
                 {
-                    RiseWidgetDropped(uniqueID, x.ToString(), y.ToString());
+                    RiseWidgetDropped(uniqueID, x.ToString(CultureInfo.InvariantCulture), y.ToString(CultureInfo.InvariantCulture));
                 }
             }            
         }
@@ -394,8 +398,8 @@ namespace BelteNo
         }
 
         /// <summary>
-        /// The stored coordinates are parsed with the invariant culture. DropWidget writes them
-        /// with x.ToString() in the current culture, so this assumes a '.' decimal separator.
+        /// The stored coordinates are parsed with the invariant culture, in which DropWidget writes
+        /// them.
         /// </summary>
         public bool CurrentCoords(string uniqueID, out float x, out float y)
         {

@@ -7,8 +7,8 @@ namespace BelteNo
 {
 	/// <summary>
 	/// Wraps ThreadPool so that work can be paused. While Waiting is true, new items go into
-	/// Pending instead of being dispatched. Running counts the items currently executing, and
-	/// WaitingLock guards all of these fields.
+	/// Pending instead of being dispatched. Running counts the items dispatched and not yet
+	/// finished, and WaitingLock guards all of these fields.
 	/// </summary>
 	public class FEThreadPool
 	{
@@ -57,7 +57,10 @@ namespace BelteNo
 				if (Waiting)
 					Pending.Enqueue(elem);
 				else
+				{
 					ThreadPool.QueueUserWorkItem(DoWorkCallback, elem);
+					Running++;
+				}
 			}
 		}
 
@@ -101,7 +104,10 @@ namespace BelteNo
 				else
 				{
 					while (Pending.Count > 0)
+					{
 						ThreadPool.QueueUserWorkItem(DoWorkCallback, Pending.Dequeue());
+						Running++;
+					}
 				}				
 
 			}
@@ -111,12 +117,11 @@ namespace BelteNo
 	public class WorkProcess
 	{
 		/// <summary>
-		/// Running is raised inside the worker itself, so an item that is queued but not yet
-		/// started does not count toward it.
+		/// Running was raised when the item was dispatched, so an item that is queued but not yet
+		/// started counts toward it; the worker lowers it when the item ends.
 		/// </summary>
 		public void DoWork(Object p)
 		{
-			lock (FEThreadPool.WaitingLock) FEThreadPool.Running++;
 			try
 			{
 				WorkElement elem = (WorkElement)p;

@@ -48,12 +48,14 @@ namespace BelteNo
 
                 if (GetFileVersionInfo(fileName, handle, size, buffer) == false)
                 {
+                    Marshal.FreeHGlobal(buffer);
                     return false;
                 }
 
                 // The root path "\\" selects the fixed-size VS_FIXEDFILEINFO block.
                 if (VerQueryValue(buffer, "\\", ref pBlock, ref len) == false)
                 {
+                    Marshal.FreeHGlobal(buffer);
                     return false;
                 }
 

@@ -77,6 +77,8 @@ namespace BelteNo
     #region Public Member
     public static void Execute(string filename, string param)
     {
+      if (param == null)
+        param = "";
       // UTF-16 needs two bytes per character plus two for the terminator. For example, "a.exe"
       // takes 12 bytes.
       IntPtr lpFile = Marshal.AllocHGlobal(filename.Length * 2 + 2);

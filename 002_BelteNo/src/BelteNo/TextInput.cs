@@ -46,6 +46,7 @@ namespace BelteNo
       {
         LblTitle.Text = title;
       }
+      _Text = "";
       base.ShowDialog();
       return _Text;
     }

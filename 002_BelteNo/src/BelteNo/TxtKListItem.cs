@@ -14,6 +14,7 @@ namespace BelteNo
 		private static TextBox _TxtBox;
 		private static TxtKListItem SelectedControl=null;
 		private static Pen BlackPen=null;
+		private static int Instances=0;
 		public string TextValue{
 			get{
 				// While this item is being edited, the TextBox holds the live text, so it is
@@ -25,7 +26,10 @@ namespace BelteNo
 			set{_TextValue=value;}
 		}
 
-		static TxtKListItem()
+		/// <summary>
+		/// Makes the shared TextBox and pen when no item holds them.
+		/// </summary>
+		private static void LoadShared()
 		{
 			if (_TxtBox==null)
 			{
@@ -50,6 +54,8 @@ namespace BelteNo
 
 		public TxtKListItem(KListControl parent, string text, object value)
 		{
+			if (Instances++==0)
+				LoadShared();
 			// The shared TextBox joins only the first list it is created for.
 			if (_TxtBox.Parent==null)
 				parent.Controls.Add(_TxtBox);
@@ -62,16 +68,17 @@ namespace BelteNo
 		}
 
 		/// <summary>
-		/// The TextBox and pen are static, so disposing any one item releases them for all items.
+		/// The TextBox and pen are shared, so only the last item disposed releases them.
 		/// </summary>
 		public virtual void Dispose()
         {
-			if (_TxtBox!=null)
+			m_stringFormat.Dispose();
+			if (--Instances==0 && _TxtBox!=null)
 			{
 				_TxtBox.Dispose();
 				_TxtBox=null;
 			}
-            if (BlackPen!=null)
+            if (Instances==0 && BlackPen!=null)
             {
                 BlackPen.Dispose();
                 BlackPen=null;

@@ -17,6 +17,7 @@ namespace BelteNo
 
         public void Dispose()
         {
+            myTimer.Dispose();
         }
 
         public Vibrator()
@@ -57,7 +58,8 @@ namespace BelteNo
 			    info.OnOffBlink = 0x1;
 
 				// Any other timeout re-arms the one-shot timer so that Timeout stops the vibrator
-				// after that many milliseconds. Calling again restarts the countdown.
+				// after that many milliseconds. Calling again restarts the countdown, and a call
+				// with no timeout disarms it.
 				if(timeout != Int32.MaxValue)
 				{
 					lock(SynchRoot)
@@ -65,6 +67,11 @@ namespace BelteNo
 						//just restart it
 						myTimer.Change(timeout, System.Threading.Timeout.Infinite);
 					}
+				}
+				else
+				{
+					lock(SynchRoot)
+						myTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 				}
 				Leds.SetLedStatus(info);
             }

@@ -132,13 +132,14 @@ namespace BelteNo
           if (n.Attributes["Path"].Value.IndexOf("..") == -1) {                        
             if (Directory.Exists(AppPath + "\\" + n.Attributes["Path"].Value)) {
               if (n.Attributes["FileName"] != null) {
-                if (File.Exists(AppPath + "\\" + n.Attributes["Path"].Value + "\\" + n.Attributes["FileName"].Value))
+                if (IsContained(AppPath + "\\" + n.Attributes["Path"].Value, n.Attributes["FileName"].Value) &&
+                    File.Exists(AppPath + "\\" + n.Attributes["Path"].Value + "\\" + n.Attributes["FileName"].Value))
                   File.Delete(AppPath + "\\" + n.Attributes["Path"].Value + "\\" + n.Attributes["FileName"].Value);
               } else if (n.Attributes["FilePattern"] != null) {
                 string[] DelFiles = Directory.GetFiles(AppPath + "\\" + n.Attributes["Path"].Value, n.Attributes["FilePattern"].Value);
                 foreach (string s in DelFiles)
                   File.Delete(s);
-              } else {
+              } else if (n.Attributes["Path"].Value.Trim('\\', '/', '.', ' ') != "") {
                 Directory.Delete(AppPath + "\\" + n.Attributes["Path"].Value, true);
               }
             }
@@ -403,7 +404,7 @@ namespace BelteNo
         LastError = "Icon or Widget file must be contained on the deployment zip and the application directories.";
         return false;
       }
-      if (info.UniqueID != null &&
+      if (info.UniqueID == null ||
           (!IsContained(AppPath + "\\installed", info.UniqueID + ".xml") ||
            !IsContained(AppPath + "\\configurators", info.UniqueID + ".Configurator.dll"))) {
         LastError = "Invalid UniqueID on Manifest";
@@ -455,8 +456,8 @@ namespace BelteNo
           
           string[] ver = req.Version.Split('.');
           int major = int.Parse(ver[0]);
-          int minor = int.Parse(ver[1]);
-          int build = int.Parse(ver[2]);
+          int minor = ver.Length > 1 ? int.Parse(ver[1]) : 0;
+          int build = ver.Length > 2 ? int.Parse(ver[2]) : 0;
           req.Install = ExProv.Major < major || (ExProv.Major == major && ExProv.Minor < minor) || (ExProv.Major == major && ExProv.Minor == minor && ExProv.Build < build) ;
         } else {
           req.Install = true;
@@ -466,8 +467,8 @@ namespace BelteNo
         Configurator.Uninstalling(true);
 
       foreach (RequiredProvider req in info.Providers) {
-        if (req.Install)
-          InstallProvider(req.Manifest, cmdProv, null);
+        if (req.Install && !InstallProvider(req.Manifest, cmdProv, null))
+          return false;
       }
       foreach (ResourceCopy res in info.Resources)
         res.Commit();
@@ -722,13 +723,14 @@ namespace BelteNo
         File.Delete(AppPath + "\\providers\\" + info.AssemblyDll);
       File.Move(ProvDir + "\\" + info.AssemblyDll, AppPath + "\\providers\\" + info.AssemblyDll);
       VersionInfo vi = new VersionInfo();
+      VersionInfo newvi = new VersionInfo();
       foreach (string dep in Dependencies) {
         if (File.Exists(AppPath + "\\providers\\" + dep)) {
-          if (!VersionInfo.Get(AppPath + "\\providers\\" + dep, vi)) {
+          if (!VersionInfo.Get(AppPath + "\\providers\\" + dep, vi) || !VersionInfo.Get(ProvDir + "\\" + dep, newvi)) {
             LastError = "Could not get Version information for dependency " + dep + " (it wont be installed)";
-          } else if (info.Major > vi.Major ||
-                     (info.Major == vi.Major && info.Minor > vi.Minor) ||
-                     (info.Major == vi.Major && info.Minor == vi.Minor && info.Build > vi.Build)) {
+          } else if (newvi.Major > vi.Major ||
+                     (newvi.Major == vi.Major && newvi.Minor > vi.Minor) ||
+                     (newvi.Major == vi.Major && newvi.Minor == vi.Minor && newvi.Build > vi.Build)) {
             File.Delete(AppPath + "\\providers\\" + dep);
             File.Move(ProvDir + "\\" + dep, AppPath + "\\providers\\" + dep);
           }

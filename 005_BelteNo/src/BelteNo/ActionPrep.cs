@@ -65,8 +65,8 @@ namespace BelteNo
                     // Blanking DLL and broadcasting WM_WININICHANGE makes the home screen drop the
                     // item before any files are touched.
                     key.SetValue("DLL", "");
-                    key.Close();
                 }
+                key.Close();
             }
 
             if (restart)
