@@ -1,7 +1,7 @@
 // Stand-in for PoomExtensions' PoomFolderMonitor: the PIM store's folder notifications for
-// contacts, appointments and tasks, the changes that other programs make, which the store sends to a native
-// window. No native window, and so none of these notifications, exists here: it raises none, and
-// the store stand-in's item lists report the changes.
+// contacts, appointments and tasks, the changes that other programs make, which the store sends to
+// a native window. No native window, and so none of these notifications, exists here: it raises
+// none, and the store stand-in's item lists report the changes.
 using System;
 using System.ComponentModel;
 using Microsoft.WindowsMobile.PocketOutlook;

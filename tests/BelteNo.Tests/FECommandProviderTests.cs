@@ -338,10 +338,15 @@ namespace BelteNo.Tests
 						dialog.Close();
 					return;
 				}
-				ComboBox countries = dialog.Controls.OfType<ComboBox>().Single(c => c.Name == "CboCountry");
-				countries.SelectedIndex = countries.Items.Cast<ListItem>().ToList().FindIndex(i => i.Text == country);
+				Choose(dialog, country);
 				then(dialog);
 			};
+		}
+
+		private static void Choose(Form dialog, string country)
+		{
+			ComboBox countries = dialog.Controls.OfType<ComboBox>().Single(c => c.Name == "CboCountry");
+			countries.SelectedIndex = countries.Items.Cast<ListItem>().ToList().FindIndex(i => i.Text == country);
 		}
 
 		[Fact]
@@ -371,8 +376,7 @@ namespace BelteNo.Tests
 				// timer's tick, so that the messages they open are answered too.
 				List<string> shown = Dialogs.Answer(() => app.Line("SET_REGION region"), Region("Norway", dialog => dialog.BeginInvoke(new Action(() =>
 				{
-					ComboBox countries = dialog.Controls.OfType<ComboBox>().Single(c => c.Name == "CboCountry");
-					countries.SelectedIndex = countries.Items.Cast<ListItem>().ToList().FindIndex(i => i.Text == "Sweden");
+					Choose(dialog, "Sweden");
 					try
 					{
 						Dialogs.Press(dialog, "OK");

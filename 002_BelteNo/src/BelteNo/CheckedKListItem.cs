@@ -71,20 +71,23 @@ namespace BelteNo
         public virtual void Dispose()
         {
             m_stringFormat.Dispose();
-            if (--Instances == 0 && OnBmp != null)
+            if (--Instances == 0)
             {
-                OnBmp.Dispose();
-                OnBmp = null;
-            }
-            if (Instances == 0 && OffBmp != null)
-            {
-                OffBmp.Dispose();
-                OffBmp = null;
-            }
-            if (Instances == 0 && BlackPen != null)
-            {
-                BlackPen.Dispose();
-                BlackPen = null;
+                if (OnBmp != null)
+                {
+                    OnBmp.Dispose();
+                    OnBmp = null;
+                }
+                if (OffBmp != null)
+                {
+                    OffBmp.Dispose();
+                    OffBmp = null;
+                }
+                if (BlackPen != null)
+                {
+                    BlackPen.Dispose();
+                    BlackPen = null;
+                }
             }
             m_parent = null;
         }

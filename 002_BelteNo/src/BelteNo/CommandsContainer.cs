@@ -208,19 +208,22 @@ namespace BelteNo
         /// </summary>
         public void DropWidget(string uniqueID, float x, float y, int frame)
         {
+            // Written with a '.' whatever the culture, as the movie and CurrentCoords read them.
+            string xs = x.ToString(CultureInfo.InvariantCulture);
+            string ys = y.ToString(CultureInfo.InvariantCulture);
             lock (SynchRoot)
             {                
-                FlashHost.SetVariable("_level0.LoadingWidget", uniqueID + ';' + x.ToString(CultureInfo.InvariantCulture) + ';' + y.ToString(CultureInfo.InvariantCulture) + ';' + frame.ToString());
+                FlashHost.SetVariable("_level0.LoadingWidget", uniqueID + ';' + xs + ';' + ys + ';' + frame.ToString());
                 FlashHost.TCallFrame("_level0/", 4);
 
                 // A widget already in the layout is reported as moved, and a new one as dropped.
-                if (_Control.CurrentLayout.Changed(uniqueID + "W", x.ToString(CultureInfo.InvariantCulture), y.ToString(CultureInfo.InvariantCulture)))
+                if (_Control.CurrentLayout.Changed(uniqueID + "W", xs, ys))
                 {
-                    RiseWidgetMoved(uniqueID, x.ToString(CultureInfo.InvariantCulture), y.ToString(CultureInfo.InvariantCulture));
+                    RiseWidgetMoved(uniqueID, xs, ys);
                 }
                 else
                 {
-                    RiseWidgetDropped(uniqueID, x.ToString(CultureInfo.InvariantCulture), y.ToString(CultureInfo.InvariantCulture));
+                    RiseWidgetDropped(uniqueID, xs, ys);
                 }
             }            
         }

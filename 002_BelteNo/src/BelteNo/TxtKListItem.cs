@@ -73,16 +73,19 @@ namespace BelteNo
 		public virtual void Dispose()
         {
 			m_stringFormat.Dispose();
-			if (--Instances==0 && _TxtBox!=null)
+			if (--Instances==0)
 			{
-				_TxtBox.Dispose();
-				_TxtBox=null;
+				if (_TxtBox!=null)
+				{
+					_TxtBox.Dispose();
+					_TxtBox=null;
+				}
+				if (BlackPen!=null)
+				{
+					BlackPen.Dispose();
+					BlackPen=null;
+				}
 			}
-            if (Instances==0 && BlackPen!=null)
-            {
-                BlackPen.Dispose();
-                BlackPen=null;
-            }
             SelectedControl=null;
             m_parent=null;
 			

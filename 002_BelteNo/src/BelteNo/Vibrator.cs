@@ -60,18 +60,10 @@ namespace BelteNo
 				// Any other timeout re-arms the one-shot timer so that Timeout stops the vibrator
 				// after that many milliseconds. Calling again restarts the countdown, and a call
 				// with no timeout disarms it.
-				if(timeout != Int32.MaxValue)
+				lock(SynchRoot)
 				{
-					lock(SynchRoot)
-					{
-						//just restart it
-						myTimer.Change(timeout, System.Threading.Timeout.Infinite);
-					}
-				}
-				else
-				{
-					lock(SynchRoot)
-						myTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+					//just restart it
+					myTimer.Change(timeout != Int32.MaxValue ? timeout : System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 				}
 				Leds.SetLedStatus(info);
             }
