@@ -7,7 +7,7 @@ namespace BelteNo.Plugins.Interfaces
 	{
 		void SetWaiting(bool waiting);
 		int CurrentLayoutSet { get; }
-		AxShocFEWaveFlashObjects.AxShocFEWaveFlash FlashHost { get; }
+		AxShockwaveFlashObjects.AxShockwaveFlash FlashHost { get; }
 		void RaiseEvent(string name, string param);
 		/// <summary>
 		/// Shared lock object for coordinating access to the container across threads.

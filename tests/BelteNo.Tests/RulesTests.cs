@@ -26,7 +26,7 @@ namespace BelteNo.Tests
 				+ "<Provider Type=\"Missing.Type\" Assembly=\"BelteNo.Tests.dll\"/>"
 				+ "<Provider Type=\"BelteNo.Tests.TestProvider\" Assembly=\"BelteNo.Tests.dll\"/></Providers>");
 			TestApp.AddTestProvider();
-			AxShocFEWaveFlashObjects.AxShocFEWaveFlash flash = new AxShocFEWaveFlashObjects.AxShocFEWaveFlash();
+			AxShockwaveFlashObjects.AxShockwaveFlash flash = new AxShockwaveFlashObjects.AxShockwaveFlash();
 			CommandsContainer container = new CommandsContainer(flash, TestApp.Dir, null);
 			string[] messages = Dialogs.Answer(() => container.Load(file, TestApp.Dir + "\\providers"), dialog => dialog.Close()).ToArray();
 			Assert.Equal(3, messages.Length);

@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
-using AxShocFEWaveFlashObjects;
+using AxShockwaveFlashObjects;
 using BelteNo.Plugins.Interfaces;
 
 namespace BelteNo.Tests
@@ -21,7 +21,7 @@ namespace BelteNo.Tests
 		public static readonly string Dir = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
 		public MainForm Form;
 		public BelteNoControl Control;
-		public AxShocFEWaveFlash Flash;
+		public AxShockwaveFlash Flash;
 		public StringWriter Out = new StringWriter();
 		public StringWriter Error = new StringWriter();
 		private TextWriter console;
@@ -101,7 +101,7 @@ namespace BelteNo.Tests
 			Form.Show();
 			Application.DoEvents();
 			Control = Form.FEWControl;
-			Flash = Control.Controls.OfType<AxShocFEWaveFlash>().Single();
+			Flash = Control.Controls.OfType<AxShockwaveFlash>().Single();
 		}
 
 		public void Line(string line)

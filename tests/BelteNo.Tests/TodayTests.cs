@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using AxShocFEWaveFlashObjects;
+using AxShockwaveFlashObjects;
 using Microsoft.Win32;
 using Xunit;
 
@@ -37,7 +37,7 @@ namespace BelteNo.Tests
 		/// Runs BelteNoToday's Main; once its home screen shows, the movie starts and home is
 		/// handed the form, then the form is closed. Returns the messages shown meanwhile.
 		/// </summary>
-		private List<string> RunToday(Action<Form, AxShocFEWaveFlash> home)
+		private List<string> RunToday(Action<Form, AxShockwaveFlash> home)
 		{
 			TextWriter console = Console.Out, consoleError = Console.Error;
 			Console.SetOut(new StringWriter());
@@ -59,7 +59,7 @@ namespace BelteNo.Tests
 				if (control == null)
 					return;
 				timer.Stop();
-				AxShocFEWaveFlash flash = control.Controls.OfType<AxShocFEWaveFlash>().Single();
+				AxShockwaveFlash flash = control.Controls.OfType<AxShockwaveFlash>().Single();
 				try
 				{
 					flash.HandleLine("_root.BelteNoAPI.DownMargin=0");

@@ -9,14 +9,14 @@ using System.ComponentModel;
 
 using Microsoft.Win32;
 
-using AxShocFEWaveFlashObjects;
+using AxShockwaveFlashObjects;
 
 using BelteNo.Config;
 using src.com.dalvabex.utils;
 
 namespace BelteNo {
 	public class BelteNoControl : System.Windows.Forms.UserControl {
-		private AxShocFEWaveFlashObjects.AxShocFEWaveFlash FlashHost;
+		private AxShockwaveFlashObjects.AxShockwaveFlash FlashHost;
 		public static string path;
 		private bool Landscape;
 		private bool AppInitialized;
@@ -118,14 +118,14 @@ namespace BelteNo {
 			FlashHost.Width = Width;
 			FlashHost.Height = Height;
 
-			FlashHost.FSCommand += new AxShocFEWaveFlashObjects._IShocFEWaveFlashEvents_FSCommandEventHandler(FlashHost_FSCommand);
+			FlashHost.FSCommand += new AxShockwaveFlashObjects._IShockwaveFlashEvents_FSCommandEventHandler(FlashHost_FSCommand);
 			FlashHost.Movie = "file://" + path + "\\main.swf";
 			FlashHost.Menu = false;
 			
 		}
 
 
-		private void FlashHost_FSCommand(object sender, AxShocFEWaveFlashObjects._IShocFEWaveFlashEvents_FSCommandEvent e) {
+		private void FlashHost_FSCommand(object sender, AxShockwaveFlashObjects._IShockwaveFlashEvents_FSCommandEvent e) {
 			if (e.command[0] == '@') {
 				int reqtype = (int)e.args[0] - 97;
 				switch (reqtype) {
@@ -286,7 +286,7 @@ namespace BelteNo {
 			public String command;
 			public String args;
 
-			public CommandParams(_IShocFEWaveFlashEvents_FSCommandEvent e) {
+			public CommandParams(_IShockwaveFlashEvents_FSCommandEvent e) {
 				command = e.command;
 				args = e.args;
 			}
@@ -759,14 +759,14 @@ namespace BelteNo {
 		private IContainer components;
 
 		private void InitializeComponent() {
-			this.FlashHost = new AxShocFEWaveFlashObjects.AxShocFEWaveFlash();
+			this.FlashHost = new AxShockwaveFlashObjects.AxShockwaveFlash();
 			this.SuspendLayout();
 
 			this.FlashHost.Location = new System.Drawing.Point(0, 0);
 			this.FlashHost.Name = "FlashHost";
 			this.FlashHost.Size = new System.Drawing.Size(204, 98);
 			this.FlashHost.TabIndex = 1;
-			this.FlashHost.Text = "axShocFEWaveFlash1";
+			this.FlashHost.Text = "axShockwaveFlash1";
 			// 
 			// BelteNoControl
 			// 

@@ -6,7 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using BelteNo.Plugins.Interfaces;
-using AxShocFEWaveFlashObjects;
+using AxShockwaveFlashObjects;
 using Microsoft.Win32;
 
 
@@ -19,7 +19,7 @@ namespace BelteNo
     /// </summary>
     public class CommandsContainer : ICommandsContainer
     {
-        AxShocFEWaveFlash _FlashHost;
+        AxShockwaveFlash _FlashHost;
         Hashtable tbl = new Hashtable(20);
         List<ICommandProvider> AllProviders = new List<ICommandProvider>();
         List<ICommandProvider> EventProviders = new List<ICommandProvider>();
@@ -30,7 +30,7 @@ namespace BelteNo
         //Add a sync lock
         private Object _SynchRoot = new Object();        
 
-        public CommandsContainer(AxShocFEWaveFlash _FlashHost, string appPath, BelteNoControl ctrl)
+        public CommandsContainer(AxShockwaveFlash _FlashHost, string appPath, BelteNoControl ctrl)
         {
             this._FlashHost = _FlashHost;
             this._AppPath = appPath;
@@ -81,7 +81,7 @@ namespace BelteNo
                 return _SynchRoot;
             }
         }
-        public AxShocFEWaveFlash FlashHost
+        public AxShockwaveFlash FlashHost
         {
             get { return _FlashHost; }
             set { _FlashHost = value; }

@@ -1,4 +1,4 @@
-// Stand-in for the Flash player ActiveX control (the AxShocFEWaveFlashObjects interop assembly).
+// Stand-in for the Flash player ActiveX control (the AxShockwaveFlashObjects interop assembly).
 // The player is a renderer and is not rebuilt here: this control plays the movie's part. Once Movie
 // is set it reads lines from standard input and handles each on the UI thread: "NAME=VALUE" sets a
 // variable as the movie's script would, any other line is "COMMAND ARGS" and raises FSCommand. Every
@@ -10,23 +10,23 @@ using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
 
-namespace AxShocFEWaveFlashObjects
+namespace AxShockwaveFlashObjects
 {
-	public delegate void _IShocFEWaveFlashEvents_FSCommandEventHandler(object sender, _IShocFEWaveFlashEvents_FSCommandEvent e);
+	public delegate void _IShockwaveFlashEvents_FSCommandEventHandler(object sender, _IShockwaveFlashEvents_FSCommandEvent e);
 
-	public class _IShocFEWaveFlashEvents_FSCommandEvent
+	public class _IShockwaveFlashEvents_FSCommandEvent
 	{
 		public string command;
 		public string args;
 
-		public _IShocFEWaveFlashEvents_FSCommandEvent(string command, string args)
+		public _IShockwaveFlashEvents_FSCommandEvent(string command, string args)
 		{
 			this.command = command;
 			this.args = args;
 		}
 	}
 
-	public class AxShocFEWaveFlash : Control
+	public class AxShockwaveFlash : Control
 	{
 		private const int ShownLines = 12;
 		private Dictionary<string, string> variables = new Dictionary<string, string>();
@@ -34,7 +34,7 @@ namespace AxShocFEWaveFlashObjects
 		private string movie;
 		private Thread reader;
 
-		public event _IShocFEWaveFlashEvents_FSCommandEventHandler FSCommand;
+		public event _IShockwaveFlashEvents_FSCommandEventHandler FSCommand;
 
 		public string Quality;
 		public bool Menu;
@@ -108,7 +108,7 @@ namespace AxShocFEWaveFlashObjects
 			string args = space == -1 ? "" : line.Substring(space + 1);
 			if (FSCommand != null)
 			{
-				FSCommand(this, new _IShocFEWaveFlashEvents_FSCommandEvent(command, args));
+				FSCommand(this, new _IShockwaveFlashEvents_FSCommandEvent(command, args));
 			}
 		}
 
