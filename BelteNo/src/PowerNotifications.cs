@@ -15,7 +15,7 @@ public class PowerNotifications
   extern static bool ReadMsgQueue(IntPtr hMsgQ, byte[] lpBuffer, int cbBufferSize, out int lpNumberOfBytesRead, int dwTimeout, out int pdwFlags);
 
   [DllImport("coredll", EntryPoint="CloseHandle")] 
-  extern static bool CloseHanlde(IntPtr h);
+  extern static bool CloseHandle(IntPtr h);
 
   [DllImport("coredll", EntryPoint="RequestPowerNotifications")] 
   extern static IntPtr RequestPowerNotifications(IntPtr hMsgQ, PowerEventType Flags);
@@ -71,7 +71,7 @@ public class PowerNotifications
 	  
       if (hQueue != IntPtr.Zero) 
       {
-        CloseHanlde(hQueue);
+        CloseHandle(hQueue);
         hQueue = IntPtr.Zero;
       }
     }

@@ -22,7 +22,7 @@ namespace BelteNoToday
         
         private delegate void FinishedDelegate();
         private delegate void ProgressDelegate();
-        private delegate void ProgressReserDelegate(string t);
+        private delegate void ProgressResetDelegate(string t);
 
         public BelteNoTodayForm(IntPtr hWndNative)
         {
@@ -174,7 +174,7 @@ namespace BelteNoToday
 
                         if (System.IO.File.Exists(tempPath + "\\widget_def.xml"))
                         {
-                            this.Invoke(new ProgressReserDelegate(ProgressReset), new object[] {files.Length.ToString() + "/" + fileCount.ToString()});
+                            this.Invoke(new ProgressResetDelegate(ProgressReset), new object[] {files.Length.ToString() + "/" + fileCount.ToString()});
 
                             if (!WidgetInstaller.InstallWidget(tempPath + "\\widget_def.xml", providers, widgets, new EventHandler(ProcessHandler)))
                             {
@@ -183,7 +183,7 @@ namespace BelteNoToday
                         }
                         else if (System.IO.File.Exists(tempPath + "\\provider_def.xml"))
                         {
-                            this.Invoke(new ProgressReserDelegate(ProgressReset), new object[] { files.Length.ToString() + "/" + fileCount.ToString() });
+                            this.Invoke(new ProgressResetDelegate(ProgressReset), new object[] { files.Length.ToString() + "/" + fileCount.ToString() });
 
                             if (!WidgetInstaller.InstallProvider(tempPath + "\\provider_def.xml", providers, new EventHandler(ProcessHandler)))
                             {

@@ -44,8 +44,8 @@ namespace BelteNoToday
 
             if (o == null || (int)o == 0)
             {
-                BelteNoControl findme = (BelteNoControl)sender;
-                findme.ButtonMargin = height + 5;
+                BelteNoControl control = (BelteNoControl)sender;
+                control.ButtonMargin = height + 5;
             }
 
         }

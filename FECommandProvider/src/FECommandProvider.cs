@@ -648,7 +648,7 @@ namespace FECommandProvider
 						if (args[1].ToLower() == "on")
 						{
 							if (args[0][0] == 'W' && device.Status != BelteNo.Status.Enabled)
-								radioMan._WiffiToggle(device.DeviceName,
+								radioMan.WiFiToggle(device.DeviceName,
 									BelteNo.RadioDeviceManager.CEDEVICE_POWER_STATE.D0);
 							if (device.Status != BelteNo.Status.Enabled)
 								device.ChangeState(true);
@@ -659,7 +659,7 @@ namespace FECommandProvider
 							if (device.Status != BelteNo.Status.Disabled)
 								device.ChangeState(false);
 							if (args[0][0] == 'W' && device.Status != BelteNo.Status.Disabled)
-								radioMan._WiffiToggle(device.DeviceName,
+								radioMan.WiFiToggle(device.DeviceName,
 									BelteNo.RadioDeviceManager.CEDEVICE_POWER_STATE.D4);
 						}
 						device.Dispose(); device = null;

@@ -53,7 +53,7 @@ namespace FECommandProvider {
 
         ListChangedEventHandler TaskHandler;
 
-        ListChangedEventHandler AppointmetHandler;
+        ListChangedEventHandler AppointmentHandler;
 
         ListChangedEventHandler ContactHandler;
 
@@ -69,7 +69,7 @@ namespace FECommandProvider {
             _folderMonitor = new PoomFolderMonitor(_session);
 
             TaskHandler = new ListChangedEventHandler(TaskItems_ListChanged);
-            AppointmetHandler = new ListChangedEventHandler(AppointmentsItems_ListChanged);
+            AppointmentHandler = new ListChangedEventHandler(AppointmentsItems_ListChanged);
             ContactHandler = new ListChangedEventHandler(ContactItems_ListChanged);
 
             // Due time and period are both Infinite, so this timer never fires until it is
@@ -79,16 +79,16 @@ namespace FECommandProvider {
 
         public OutlookSession Session { get { return _session; } }
 
-        OutlookFolderChangedEventHandler l;
+        OutlookFolderChangedEventHandler folderChanged;
         public event OutlookFolderChangedEventHandler FolderChanged {
             add {
                 lock (this) {
-                    l += value;
+                    folderChanged += value;
                 }
             }
             remove {
                 lock (this) {
-                    l -= value;
+                    folderChanged -= value;
                 }
             }
         }
@@ -104,8 +104,8 @@ namespace FECommandProvider {
                 if (NotifCount[(int)t] == 1) {
                     switch(t) {
                         case OutlookFolder.Appointments:
-                            _session.Appointments.Items.ListChanged += AppointmetHandler;
-                            _folderMonitor.AppointmentListChanged += AppointmetHandler;
+                            _session.Appointments.Items.ListChanged += AppointmentHandler;
+                            _folderMonitor.AppointmentListChanged += AppointmentHandler;
                             break;
 
                         case OutlookFolder.Tasks:
@@ -132,8 +132,8 @@ namespace FECommandProvider {
                 if (NotifCount[(int)t] == 0) {
                     switch(t) {
                         case OutlookFolder.Appointments:
-                            _session.Appointments.Items.ListChanged -= AppointmetHandler;
-                            _folderMonitor.AppointmentListChanged -= AppointmetHandler;
+                            _session.Appointments.Items.ListChanged -= AppointmentHandler;
+                            _folderMonitor.AppointmentListChanged -= AppointmentHandler;
                             break;
 
                         case OutlookFolder.Tasks:
@@ -151,24 +151,24 @@ namespace FECommandProvider {
         }
 
         void TaskItems_ListChanged(object sender, ListChangedEventArgs e) {
-            if (l != null) {
+            if (folderChanged != null) {
                 // Args wraps the underlying ListChangedEventArgs so listeners can see what changed
                 // in the folder.
                 OutlookFolderChangedEventArgs args = new OutlookFolderChangedEventArgs(OutlookFolder.Tasks, e);
-                l(this, args);
+                folderChanged(this, args);
             }
         }
 
         void AppointmentsItems_ListChanged(object sender, ListChangedEventArgs e) {
-            if (l != null) {
+            if (folderChanged != null) {
                 OutlookFolderChangedEventArgs args = new OutlookFolderChangedEventArgs(OutlookFolder.Appointments, e);
-                l(this, args);
+                folderChanged(this, args);
             }
         }
         void ContactItems_ListChanged(object sender, ListChangedEventArgs e) {
-            if (l != null) {
+            if (folderChanged != null) {
                 OutlookFolderChangedEventArgs args = new OutlookFolderChangedEventArgs(OutlookFolder.Contacts, e);
-                l(this, args);
+                folderChanged(this, args);
             }
         }
 
@@ -177,9 +177,9 @@ namespace FECommandProvider {
         /// here, so FolderChanged listeners must allow a null Args.
         /// </summary>
         void UpdateAppointments(object o) {
-            if (l != null) {
+            if (folderChanged != null) {
                 OutlookFolderChangedEventArgs args = new OutlookFolderChangedEventArgs(OutlookFolder.Appointments, null);
-                l(this, args);
+                folderChanged(this, args);
             }
         }
 

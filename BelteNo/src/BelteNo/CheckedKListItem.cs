@@ -26,9 +26,9 @@ namespace BelteNo
         {
             if (OnBmp == null)
             {
-                System.Reflection.Assembly curasmbly = System.Reflection.Assembly.GetExecutingAssembly();
-                OnBmp = new Bitmap(ResourceExtractor.ExtractResource("on-switch", curasmbly));
-                OffBmp = new Bitmap(ResourceExtractor.ExtractResource("off-switch", curasmbly));
+                System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
+                OnBmp = new Bitmap(ResourceExtractor.ExtractResource("on-switch", assembly));
+                OffBmp = new Bitmap(ResourceExtractor.ExtractResource("off-switch", assembly));
             }
 
             if (BlackPen == null)

@@ -47,7 +47,7 @@ namespace BelteNo
     /// <summary>
     /// Without a StartPath, browsing starts in the application directory.
     /// </summary>
-    private void WidgetSelector_Load(object sender, System.EventArgs e)
+    private void FileSelector_Load(object sender, System.EventArgs e)
     {
       if (StartPath == null)
       {
@@ -206,7 +206,7 @@ namespace BelteNo
       this.Menu = this.mainMenu1;
       this.Name = "FileSelector";
       this.Text = "Select File";
-      this.Load += new System.EventHandler(this.WidgetSelector_Load);
+      this.Load += new System.EventHandler(this.FileSelector_Load);
       this.ResumeLayout(false);
 
     }

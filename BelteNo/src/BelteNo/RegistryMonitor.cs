@@ -30,7 +30,7 @@ namespace BelteNo
 	public class RegistryMonitor : IDisposable
 	{
 		public REGISTRYNOTIFYCALLBACK Callback;
-		private RegistryChangedEvent q;
+		private RegistryChangedEvent changed;
 			
 		[DllImport("aygshell.dll", EntryPoint = "RegistryNotifyCallback")]
 		static extern IntPtr CERegistryNotifyCallback(IntPtr hKey,string pszSubKey,string pszValueName, REGISTRYNOTIFYCALLBACK pfnRegistryNotifyCallback, uint dwUserData ,IntPtr pCondition,ref IntPtr phNotify);
@@ -66,9 +66,9 @@ namespace BelteNo
 		public event RegistryChangedEvent Changed
 		{
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			add	{q += value;}
+			add	{changed += value;}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			remove{q -= value;}
+			remove{changed -= value;}
 		}
 
 		/// <summary>
@@ -78,7 +78,7 @@ namespace BelteNo
 		/// </summary>
 		public void RegistryChanged(IntPtr hNotify, uint dwUserData, ref byte pData, uint cbData)
 		{
-			if (q!=null)
+			if (changed!=null)
 			{
 				switch (arg.RootKey)
 				{
@@ -92,7 +92,7 @@ namespace BelteNo
 						arg.Value=Registry.GetValue(@"HKEY_LOCAL_MACHINE\"+arg.Key,arg.ValueName,null);
 						break;
 				}
-				q(this,arg);
+				changed(this,arg);
 			}
 		}
 

@@ -95,27 +95,27 @@ namespace BelteNo
 
       doc.Load(AppPath + "\\widgets.xml");
       string ConfiguratorAssembly = null;
-      XmlNode widt = doc.DocumentElement.SelectSingleNode("/Widgets/Widget[@UniqueID='" + UniqueID + "']");
-      if (widt == null) {
+      XmlNode node = doc.DocumentElement.SelectSingleNode("/Widgets/Widget[@UniqueID='" + UniqueID + "']");
+      if (node == null) {
         LastError = "Could not find widget on widgets.xml.";
         return false;
       }
       try {
-        File.Delete(AppPath + "\\" + widt.Attributes["Widget"].Value);
+        File.Delete(AppPath + "\\" + node.Attributes["Widget"].Value);
       } catch (Exception ex) {
-        LastError = "Could not delete Widget File [" + AppPath + "\\" + widt.Attributes["Widget"].Value + "] Error: " + ex.Message;
+        LastError = "Could not delete Widget File [" + AppPath + "\\" + node.Attributes["Widget"].Value + "] Error: " + ex.Message;
         return false;
       }
       try {
-        File.Delete(AppPath + "\\" + widt.Attributes["Icon"].Value);
+        File.Delete(AppPath + "\\" + node.Attributes["Icon"].Value);
       } catch (Exception ex) {
-        LastError = "Could not delete Icon File [" + AppPath + "\\" + widt.Attributes["Icon"].Value + "] Error: " + ex.Message;
+        LastError = "Could not delete Icon File [" + AppPath + "\\" + node.Attributes["Icon"].Value + "] Error: " + ex.Message;
         return false;
       }
-      if (widt.Attributes["Configurator"] != null) {
-        ConfiguratorAssembly = widt.Attributes["Configurator"].Value;
+      if (node.Attributes["Configurator"] != null) {
+        ConfiguratorAssembly = node.Attributes["Configurator"].Value;
       }
-      doc.DocumentElement.RemoveChild(widt);
+      doc.DocumentElement.RemoveChild(node);
       doc.Save(AppPath + "\\widgets.xml");
       if (ConfiguratorAssembly != null) {
         AppDomain Domain = AppDomain.CreateDomain("ConfigDomain", null);
@@ -146,13 +146,13 @@ namespace BelteNo
           }
         }
       }
-      widt = doc.DocumentElement.SelectSingleNode("/WidgetDefinition/SimpleConfigurator");
-      if (widt != null) {
+      node = doc.DocumentElement.SelectSingleNode("/WidgetDefinition/SimpleConfigurator");
+      if (node != null) {
         doc = new XmlDocument();
         doc.Load(AppPath + "\\configurators\\simple_config.xml");
-        widt = doc.DocumentElement.SelectSingleNode("/Configs/Widget[@UniqueID='" + UniqueID + "']");
-        if (widt != null)
-          doc.DocumentElement.RemoveChild(widt);
+        node = doc.DocumentElement.SelectSingleNode("/Configs/Widget[@UniqueID='" + UniqueID + "']");
+        if (node != null)
+          doc.DocumentElement.RemoveChild(node);
         doc.Save(AppPath + "\\configurators\\simple_config.xml");
       }
       File.Delete(AppPath + "\\installed\\" + UniqueID + ".xml");

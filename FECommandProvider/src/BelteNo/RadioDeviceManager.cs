@@ -119,7 +119,7 @@ namespace BelteNo
         /// <summary>
         /// Powers the WiFi adapter of that name up (D0) or down (D4).
         /// </summary>
-        public void _WiffiToggle(string name, CEDEVICE_POWER_STATE state)
+        public void WiFiToggle(string name, CEDEVICE_POWER_STATE state)
         {
             SetDevicePower(NdisPowerClass + name, POWER_NAME, state);
         }

@@ -25,19 +25,19 @@ namespace BelteNo
                
                     // The command providers stay loaded while the configurator runs and are
                     // disposed afterwards.
-                    CommandsContainer menu = new CommandsContainer(null, BelteNo.Config.ConfigProvider.AppPath, null);
-                    menu.Load(BelteNo.Config.ConfigProvider.AppPath + "\\cmd_providers.xml", BelteNo.Config.ConfigProvider.AppPath + "\\providers");
+                    CommandsContainer commands = new CommandsContainer(null, BelteNo.Config.ConfigProvider.AppPath, null);
+                    commands.Load(BelteNo.Config.ConfigProvider.AppPath + "\\cmd_providers.xml", BelteNo.Config.ConfigProvider.AppPath + "\\providers");
 
                     Cursor.Hide();
                     // The first and last characters of the id are stripped, so "\"clock\"" becomes
                     // "clock". An id shorter than two characters makes Substring throw.
-                    BelteNo.Plugins.Interfaces.IConfigurator t = WidgetInstaller.GetConfigurator(args[1].Substring(1, args[1].Length - 2));
+                    BelteNo.Plugins.Interfaces.IConfigurator configurator = WidgetInstaller.GetConfigurator(args[1].Substring(1, args[1].Length - 2));
                     if (args[0] == "-conf")
-                        t.Open(BelteNo.Config.ConfigProvider.AppPath);
+                        configurator.Open(BelteNo.Config.ConfigProvider.AppPath);
                     else
-                        t.Uninstalling(args[0] == "-confup");
-                    menu.Dispose();
-                    menu = null;
+                        configurator.Uninstalling(args[0] == "-confup");
+                    commands.Dispose();
+                    commands = null;
 
 
                 }

@@ -30,7 +30,7 @@ namespace BelteNo
 
         private delegate void HideLoadingDelegate();
         private delegate void ProgressDelegate();
-        private delegate void ProgressReserDelegate(string t);
+        private delegate void ProgressResetDelegate(string t);
 
 
         public WidgetImport()
@@ -125,14 +125,14 @@ namespace BelteNo
 					    {
 						    // The label reads total/current. For example, with 3 archives the
 						    // second shows "3/2".
-						    this.Invoke(new ProgressReserDelegate(ProgressReset), new object[] { files.Length.ToString() + "/" + i.ToString() });
+						    this.Invoke(new ProgressResetDelegate(ProgressReset), new object[] { files.Length.ToString() + "/" + i.ToString() });
                             if (!WidgetInstaller.InstallWidget(ContentsPath + "\\widget_def.xml", provs, wids,new EventHandler(ProcessHandler)))
 						    
 							   MessageBox.Show(WidgetInstaller.LastError);
 					    }
                         else if (File.Exists(ContentsPath + "\\provider_def.xml"))
                         {
-                            this.Invoke(new ProgressReserDelegate(ProgressReset), new object[] { files.Length.ToString() + "/" + i.ToString() });
+                            this.Invoke(new ProgressResetDelegate(ProgressReset), new object[] { files.Length.ToString() + "/" + i.ToString() });
                             if (!WidgetInstaller.InstallProvider(ContentsPath + "\\provider_def.xml", provs, new EventHandler(ProcessHandler)))
                                 MessageBox.Show(WidgetInstaller.LastError);
                         }
