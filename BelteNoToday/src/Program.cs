@@ -18,11 +18,7 @@ namespace BelteNoToday
         [MTAThread]
         static void Main()
         {
-            IntPtr h;
-
-            h = FindNativeHandle();
-
-            BelteNoTodayForm view = new BelteNoTodayForm(h);
+            BelteNoTodayForm view = new BelteNoTodayForm(FindNativeHandle());
             view.ControlInitialized += new EventHandler(c_Initialized);
             view.hook = new WindowHook(view);
             Application.Run(view);

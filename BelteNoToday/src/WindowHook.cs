@@ -14,12 +14,9 @@ namespace BelteNoToday
 
         public WindowHook(BelteNoTodayForm form)
         {
-            IntPtr setwndprocreturn;
-
             this.form = form;
             this.newWindowProc = WndProc;
-            setwndprocreturn = SetWindowLong(form.Handle, GWL_WNDPROC, Marshal.GetFunctionPointerForDelegate(this.newWindowProc));
-            this.realWindowProc = setwndprocreturn;
+            this.realWindowProc = SetWindowLong(form.Handle, GWL_WNDPROC, Marshal.GetFunctionPointerForDelegate(this.newWindowProc));
         }
                 
         #region Methods
@@ -30,7 +27,7 @@ namespace BelteNoToday
 
         private int WndProc(IntPtr hwnd, uint msg, uint wParam, uint lParam)
         {
-            if (msg == unchecked((uint)WM_ERASEBKGND))
+            if (msg == WM_ERASEBKGND)
             {
                 return 1;
             }

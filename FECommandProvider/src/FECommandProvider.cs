@@ -306,7 +306,7 @@ namespace FECommandProvider
 						}
 						finally
 						{
-							if (gr != null) ((IDisposable)gr).Dispose();
+							if (gr != null) gr.Dispose();
 						}
 
 						img.Dispose();
@@ -472,7 +472,7 @@ namespace FECommandProvider
 							}
 							finally
 							{
-								if (gr != null) ((IDisposable)gr).Dispose();
+								if (gr != null) gr.Dispose();
 							}
 
 							bmp.Dispose();
@@ -848,7 +848,7 @@ namespace FECommandProvider
 
 			radioMan = new BelteNo.RadioDeviceManager();
 
-			rState = new BelteNo.RegistryMonitor(unchecked((int)0x80000001),
+			rState = new BelteNo.RegistryMonitor(BelteNo.RegistryRoot.HKEY_CURRENT_USER,
 				"ControlPanel\\Notifications\\ShellOverrides", "Mode");
 			rState.Changed += new BelteNo.RegistryChangedEvent(rState_Changed);
 

@@ -155,7 +155,7 @@ namespace FECommandProvider
                 {
                     if (countries.EOF)
                         break;
-                    if (countries.Name.ToString() == "option" && countries.NodeType == XmlNodeType.Element)
+                    if (countries.Name == "option" && countries.NodeType == XmlNodeType.Element)
                     {
                         li = new BelteNo.ListItem();
                         countries.MoveToAttribute("value");
@@ -224,7 +224,7 @@ namespace FECommandProvider
                     MessageBox.Show("City is invalid");
                     return;
                 }
-                Region = TxtCity.Text + "," + ((BelteNo.ListItem)CboCountry.SelectedItem).ToString();
+                Region = TxtCity.Text + "," + CboCountry.SelectedItem.ToString();
             }
             else if (CboCity.SelectedItem == null)
             {
@@ -232,7 +232,7 @@ namespace FECommandProvider
                 return;
             }
             else
-                Region = ((BelteNo.ListItem)CboCity.SelectedItem).ToString() + "," + ((BelteNo.ListItem)CboCountry.SelectedItem).ToString();
+                Region = CboCity.SelectedItem.ToString() + "," + CboCountry.SelectedItem.ToString();
             Close();
         }
 

@@ -127,7 +127,7 @@ namespace BelteNo {
 
 		private void FlashHost_FSCommand(object sender, AxShockwaveFlashObjects._IShockwaveFlashEvents_FSCommandEvent e) {
 			if (e.command[0] == '@') {
-				int reqtype = (int)e.args[0] - 97;
+				int reqtype = e.args[0] - 'a';
 				switch (reqtype) {
 					case 0: //vibrate
 						if (HapticTimeout != 0 && Vibrator != null) {

@@ -68,9 +68,9 @@ namespace BelteNo
                 // dwFileVersionMS starts at offset 8, with the major part in its high word (10)
                 // and the minor part in its low word (8); the build is the high word of
                 // dwFileVersionLS (14).
-                v.Major = Convert.ToInt32(BitConverter.ToUInt16(subBlock, 10));
-                v.Minor = Convert.ToInt32(BitConverter.ToUInt16(subBlock, 8));
-                v.Build = Convert.ToInt32(BitConverter.ToUInt16(subBlock, 14));
+                v.Major = BitConverter.ToUInt16(subBlock, 10);
+                v.Minor = BitConverter.ToUInt16(subBlock, 8);
+                v.Build = BitConverter.ToUInt16(subBlock, 14);
 
                 return true;
             }

@@ -563,7 +563,6 @@ namespace BelteNo
     public static string GetAssemblyName(string manifest)
     {
       XmlTextReader doc = null;
-      PInfo info= new PInfo();
       try {
         doc = new XmlTextReader(manifest);
         doc.XmlResolver = null;

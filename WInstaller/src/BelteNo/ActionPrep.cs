@@ -134,8 +134,6 @@ namespace BelteNo
 
         public static bool isExeRunning(string[] ExeNames)
         {
-            bool result = false;
-
             ProcessEntry32 pe = new ProcessEntry32();
             // dwSize must be set before Process32First, or the walk fails.
             pe.dwSize = (uint)Marshal.SizeOf(pe);
@@ -167,7 +165,7 @@ namespace BelteNo
                 CloseToolhelp32Snapshot(handle);
             }
 
-            return result;
+            return false;
         }
     }
 }
