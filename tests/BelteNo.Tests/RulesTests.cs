@@ -8,7 +8,7 @@ using Xunit;
 namespace BelteNo.Tests
 {
 	/// <summary>
-	/// The rules and error paths that the jobs rest on.
+	/// The rules and error paths that the programs' commands rest on.
 	/// </summary>
 	public class RulesTests
 	{

@@ -11,11 +11,11 @@ using Xunit;
 namespace BelteNo.Tests
 {
 	/// <summary>
-	/// The jobs of BelteNo.exe, each driven by the movie's lines as they come on standard input.
+	/// What BelteNo.exe does, each case driven by the movie's lines as they come on standard input.
 	/// </summary>
-	public class BelteNoJobsTests
+	public class BelteNoTests
 	{
-		public BelteNoJobsTests()
+		public BelteNoTests()
 		{
 			TestApp.Reset();
 		}
